@@ -1,0 +1,84 @@
+using System;
+using System.Threading.Tasks;
+using Cydetra.Saml.Models;
+
+namespace Cydetra.Saml.Validation.Validators
+{
+    /// <summary>
+    /// Decorator step that turns the decoded raw message into a SamlRequest and checks it is a
+    /// usable authentication request. It runs only after the wrapped validator has passed.
+    /// </summary>
+    internal class SamlAuthenticationRequestValidator : ValidatorDecorator
+    {
+        public SamlAuthenticationRequestValidator(IValidator validator)
+            : base(validator)
+        {
+        }
+
+        public override async Task<SamlValidationResult> Validate()
+        {
+            var previousResult = await base.Validate();
+
+            if (previousResult.IsError)
+            {
+                return previousResult;
+            }
+
+            var validationResult = previousResult.ValidatedMessage;
+
+            SamlRequest samlRequest;
+            try
+            {
+                // For the artifact binding the decoded message is a wrapper. The inner request XML
+                // replaces the raw message, so later steps see the request itself and not the
+                // envelope.
+                if (validationResult.BindingType == "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Artifact")
+                {
+                    var artifactSamlRequest = new SamlArtifactRequestWrapper(validationResult.DecodedRawSamlMessage);
+                    validationResult.DecodedRawSamlMessage = artifactSamlRequest.SamlRequestXml;
+                    samlRequest = artifactSamlRequest;
+                }
+                else
+                {
+                    samlRequest = new SamlRequest(validationResult.DecodedRawSamlMessage);
+                }
+            }
+            catch (Exception ex)
+            {
+                return Invalid(validationResult, "Invalid SAML Request", ex.Message);
+            }
+
+            if (samlRequest.Type != "AuthnRequest")
+            {
+                return Invalid(validationResult, "Invalid SAML Request", "Invalid request type");
+            }
+
+            if (string.IsNullOrWhiteSpace(samlRequest.Id?.Value))
+            {
+                return Invalid(validationResult, "Invalid SAML Request", "SAMLRequest is missing ID");
+            }
+
+            // Redirect and SOAP are rejected as the binding the response should use. A null
+            // binding is allowed here.
+            if (samlRequest.ProtocolBinding != null
+                && (samlRequest.ProtocolBinding == "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect"
+                    || samlRequest.ProtocolBinding == "urn:oasis:names:tc:SAML:2.0:bindings:SOAP"))
+            {
+                return Invalid(validationResult, "Invalid SAML Request", "Unsupported protocol binding requested");
+            }
+
+            if (string.IsNullOrWhiteSpace(samlRequest.Issuer?.Id))
+            {
+                return Invalid(validationResult, "Invalid SAML Request", "SAMLRequest is missing issuer");
+            }
+
+            // Keeps the subject the partner asked for, so name ID selection can honour its
+            // requested format.
+            validationResult.RequestedSubject = samlRequest.Subject;
+
+            validationResult.Message = samlRequest;
+
+            return new SamlValidationResult(validationResult);
+        }
+    }
+}
