@@ -235,7 +235,7 @@ internal abstract class SamlBaseSingleLogoutEndpoint : ISamlEndpointHandler
             return CreateErrorResult("Logout callback request validation failed - missing logout ID", logError: true, request: null, error: "Request validation failed", errorDescription: "Missing logout ID");
         }
 
-        string[] urls = await signOutService.GenerateSloUrls(logoutId);
+        var urls = await signOutService.GenerateSloUrls(logoutId);
         return new SamlEndSessionCallbackResult(urls);
     }
 

@@ -8,6 +8,7 @@ using Cydetra.Saml.Extensions;
 using Cydetra.Saml.Generators;
 using Cydetra.Saml.Generators.Models;
 using Cydetra.Saml.Models;
+using Cydetra.Saml.Services.Models;
 using Cydetra.Saml.Stores;
 
 namespace Cydetra.Saml.Services;

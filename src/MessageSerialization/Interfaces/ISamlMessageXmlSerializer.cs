@@ -1,0 +1,15 @@
+using System.Xml;
+using Cydetra.Saml.Models;
+
+namespace Cydetra.Saml.MessageSerialization.Interfaces;
+
+/// <summary>
+/// Writes a SAML protocol message as XML.
+/// </summary>
+public interface ISamlMessageXmlSerializer
+{
+    /// <summary>
+    /// Serialises the message (and a response's assertion) into a new document, unsigned.
+    /// </summary>
+    XmlDocument Serialize(SamlMessage message);
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Cydetra.Saml.Services;
+
+/// <summary>
+/// The current time, behind an interface so message times can be fixed in tests.
+/// </summary>
+public interface IDateTimeService
+{
+    DateTimeOffset GetCurrentUtcDateTime();
+}

@@ -1,0 +1,85 @@
+using System;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
+using Cydetra.Saml.Exceptions;
+using Cydetra.Saml.Models;
+using Cydetra.Saml.Services;
+
+namespace Cydetra.Saml.Validation.Validators
+{
+    /// <summary>
+    /// Checks the signature of a message received by the redirect, POST or artifact binding
+    /// against the service provider's certificates. It runs after the service provider is known.
+    /// </summary>
+    internal class SignatureValidator : ValidatorDecorator
+    {
+        private const string RedirectBinding = "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect";
+
+        private readonly bool requireSignature;
+        private readonly ISamlSignatureValidationService signatureValidationService;
+
+        public SignatureValidator(bool requireSignature, ISamlSignatureValidationService signatureValidationService, IValidator validator)
+            : base(validator)
+        {
+            this.requireSignature = requireSignature;
+            this.signatureValidationService = signatureValidationService ?? throw new ArgumentNullException(nameof(signatureValidationService));
+        }
+
+        public override async Task<SamlValidationResult> Validate()
+        {
+            var previousResult = await base.Validate();
+
+            if (previousResult.IsError)
+            {
+                return previousResult;
+            }
+
+            var validatedMessage = previousResult.ValidatedMessage;
+
+            // Thrown rather than returned as invalid: without a service provider the chain was
+            // built in the wrong order.
+            if (validatedMessage.ServiceProvider == null)
+            {
+                throw new ValidatorException("Invalid Service Provider");
+            }
+
+            var error = InvalidMessageError(validatedMessage.Message);
+            var certificates = validatedMessage.ServiceProvider.SigningCertificates ?? Array.Empty<X509Certificate2>();
+
+            bool isSigned;
+            bool isValid;
+            if (validatedMessage.BindingType == RedirectBinding)
+            {
+                // The redirect binding signs the query string; a signature inside the deflated
+                // XML is not part of it.
+                isSigned = !string.IsNullOrWhiteSpace(validatedMessage.Signature);
+                var messageParameter = validatedMessage.Message is SamlResponse ? "SAMLResponse" : "SAMLRequest";
+                isValid = isSigned && this.signatureValidationService.IsValidRedirectBindingSignature(validatedMessage.RawUrl, messageParameter, certificates);
+            }
+            else
+            {
+                // POST and artifact: the enveloped signature of the message element, which for the
+                // artifact binding is the message inside the ArtifactResponse.
+                var messageElement = GetSamlMessageElement(LoadXml(validatedMessage.DecodedRawSamlMessage));
+                isSigned = messageElement != null && HasEnvelopedSignature(messageElement);
+                isValid = isSigned && this.signatureValidationService.IsValidXmlSignature(messageElement, certificates);
+            }
+
+            if (!isSigned)
+            {
+                return this.requireSignature
+                    ? Invalid(validatedMessage, error, "Missing signature", "A signed message is required")
+                    : new SamlValidationResult(validatedMessage);
+            }
+
+            if (!isValid)
+            {
+                return Invalid(validatedMessage, error, "Invalid signature",
+                    $"Checked against {certificates.Count()} signing certificate(s) of service provider '{validatedMessage.ServiceProvider.EntityId}'");
+            }
+
+            return new SamlValidationResult(validatedMessage);
+        }
+    }
+}

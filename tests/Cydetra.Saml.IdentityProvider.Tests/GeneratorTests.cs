@@ -1,0 +1,152 @@
+using System;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
+using System.Xml;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.IdentityModel.Tokens.Saml2;
+using Cydetra.IdentityModel.Metadata;
+using Cydetra.Saml.Configuration;
+using Cydetra.Saml.Generators;
+using Cydetra.Saml.MessageSerialization.Interfaces;
+using Cydetra.Saml.Models;
+using Cydetra.Saml.Services;
+using Cydetra.Saml.Stores;
+using Cydetra.Saml.Validation;
+
+namespace Cydetra.Saml.IdentityProvider.Tests;
+
+public class GeneratorTests
+{
+    private const string ProtocolNs = "urn:oasis:names:tc:SAML:2.0:protocol";
+    private const string SpEntityId = "https://sp.example";
+    private static readonly DateTime Now = new DateTime(2025, 1, 1, 10, 0, 0, DateTimeKind.Utc);
+
+    [Theory]
+    [InlineData(60)]
+    [InlineData(-10)] // expired, but within the 30 s tolerance
+    public async Task Artifact_resolves_once_to_its_signed_stored_message(int expiresInSeconds)
+    {
+        var fakes = new Fakes();
+        var store = new SamlInMemoryArtifactStore();
+        await store.Store("art", Data(SpEntityId, Now.AddSeconds(expiresInSeconds)));
+        var generator = CreateGenerator(fakes, store);
+
+        var first = await generator.CreateSoapBindingResponse(Resolve(SpEntityId), "https://idp.example");
+        var signedXml = fakes.SignedXml;
+        var second = await generator.CreateSoapBindingResponse(Resolve(SpEntityId), "https://idp.example");
+
+        var response = ArtifactResponse(first);
+        Assert.Equal("urn:oasis:names:tc:SAML:2.0:status:Success", StatusCode(response));
+        Assert.Equal("_resolve1", response.GetAttribute("InResponseTo"));
+        Assert.Equal("_lr1", response["LogoutRequest", ProtocolNs]?.GetAttribute("ID"));
+        Assert.Equal("LogoutRequest", ((SamlArtifactResponse)first.Message).SamlMessageType);
+        // The signature is made once the stored message is inside, so it covers it.
+        Assert.Contains("_lr1", signedXml);
+
+        Assert.Equal("urn:oasis:names:tc:SAML:2.0:status:Requester", StatusCode(ArtifactResponse(second)));
+    }
+
+    [Theory]
+    [InlineData(null, 60)] // unknown
+    [InlineData(SpEntityId, -60)] // expired beyond the tolerance
+    [InlineData("https://other.example", 60)] // issued to another entity
+    public async Task Unresolvable_artifact_answers_requester_without_a_message(string? issuedTo, int expiresInSeconds)
+    {
+        var store = new SamlInMemoryArtifactStore();
+        if (issuedTo != null)
+        {
+            await store.Store("art", Data(issuedTo, Now.AddSeconds(expiresInSeconds)));
+        }
+
+        var result = await CreateGenerator(new Fakes(), store).CreateSoapBindingResponse(Resolve(SpEntityId), "https://idp.example");
+
+        var response = ArtifactResponse(result);
+        Assert.Equal("urn:oasis:names:tc:SAML:2.0:status:Requester", StatusCode(response));
+        Assert.Null(response["LogoutRequest", ProtocolNs]);
+        Assert.Null(await store.Get("art"));
+    }
+
+    private static SamlBaseArtifactResponseGenerator CreateGenerator(Fakes fakes, ISamlArtifactStore store)
+    {
+        return new SamlBaseArtifactResponseGenerator(
+            fakes, fakes, fakes, fakes, fakes, fakes, store,
+            new SamlOptions { TimeComparisonTolerance = 30 },
+            new SigningOptions(),
+            NullLogger<ISamlArtifactResponseGenerator>.Instance,
+            fakes);
+    }
+
+    private static SamlArtifactData Data(string entityId, DateTime expiration) => new SamlArtifactData
+    {
+        EntityId = entityId,
+        Message = "<saml2p:LogoutRequest xmlns:saml2p=\"urn:oasis:names:tc:SAML:2.0:protocol\" ID=\"_lr1\" />",
+        MessageType = "LogoutRequest",
+        CreationTime = expiration.AddMinutes(-1),
+        Expiration = expiration
+    };
+
+    private static ValidatedSamlMessage Resolve(string issuer) => new ValidatedSamlMessage
+    {
+        Message = new SamlArtifactResolutionRequest { Id = new Saml2Id("_resolve1"), Issuer = new EntityId(issuer), Artifact = "art" }
+    };
+
+    private static XmlElement ArtifactResponse(GeneratedSoapMessage message)
+    {
+        var envelope = new XmlDocument();
+        envelope.LoadXml(message.SoapEnvelope);
+        var body = envelope.DocumentElement["Body", "http://schemas.xmlsoap.org/soap/envelope/"];
+        return body["ArtifactResponse", ProtocolNs];
+    }
+
+    private static string StatusCode(XmlElement response) =>
+        response["Status", ProtocolNs]["StatusCode", ProtocolNs].GetAttribute("Value");
+
+    /// <summary>
+    /// Stand-ins for the services the generator calls; the real ones come with their own issue.
+    /// </summary>
+    private sealed class Fakes : ISamlBindingService, ISamlSigningService, ISamlEncryptionService, IDateTimeService,
+        ISamlTimeComparer, ISamlSigningCertificateStore, ISamlMessageXmlSerializer
+    {
+        public string SignedXml { get; private set; }
+
+        public Task<string> CreateRedirectBindingQueryString(RedirectBindingRequest request) => Task.FromResult<string>(null);
+
+        public Task<string> CreatePostBindingHtml(PostBindingRequest request) => Task.FromResult<string>(null);
+
+        public XmlElement Sign(XmlElement element, X509Certificate2 certificate, SigningOptions options)
+        {
+            SignedXml = element.OuterXml;
+            return element;
+        }
+
+        public Task<XmlElement> CreateEncryptedXml(XmlElement xmlElement, AsymmetricAlgorithm publicKey) => Task.FromResult(xmlElement);
+
+        public DateTimeOffset GetCurrentUtcDateTime() => new DateTimeOffset(Now);
+
+        public bool IsBefore(DateTime time, DateTime comparedTo, int toleranceInSeconds) => (comparedTo - time).TotalSeconds > toleranceInSeconds;
+
+        public bool IsAfter(DateTime time, DateTime comparedTo, int toleranceInSeconds) => (time - comparedTo).TotalSeconds > toleranceInSeconds;
+
+        public Task<X509Certificate2> GetSigningCertificate() => Task.FromResult<X509Certificate2>(null);
+
+        public Task<IEnumerable<SamlSecurityKey>> GetValidationKeys() => Task.FromResult<IEnumerable<SamlSecurityKey>>(null);
+
+        public XmlDocument Serialize(SamlMessage message)
+        {
+            var response = (SamlArtifactResponse)message;
+            var document = new XmlDocument();
+            var root = document.CreateElement("saml2p", "ArtifactResponse", ProtocolNs);
+            root.SetAttribute("ID", response.Id.Value);
+            root.SetAttribute("InResponseTo", response.InResponseTo.Value);
+            var status = document.CreateElement("saml2p", "Status", ProtocolNs);
+            var statusCode = document.CreateElement("saml2p", "StatusCode", ProtocolNs);
+            statusCode.SetAttribute("Value", response.Status.StatusCode);
+            status.AppendChild(statusCode);
+            root.AppendChild(status);
+            document.AppendChild(root);
+            return document;
+        }
+    }
+}
