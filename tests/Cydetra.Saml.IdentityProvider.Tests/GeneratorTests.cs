@@ -23,48 +23,30 @@ public class GeneratorTests
     private const string SpEntityId = "https://sp.example";
     private static readonly DateTime Now = new DateTime(2025, 1, 1, 10, 0, 0, DateTimeKind.Utc);
 
+    // Job 7's test resolves a fresh artifact once; these are the rules on which stored artifact
+    // may be resolved at all.
     [Theory]
-    [InlineData(60)]
-    [InlineData(-10)] // expired, but within the 30 s tolerance
-    public async Task Artifact_resolves_once_to_its_signed_stored_message(int expiresInSeconds)
+    [InlineData(SpEntityId, -10, true)] // expired, but within the 30 s tolerance
+    [InlineData(null, 60, false)] // unknown
+    [InlineData(SpEntityId, -60, false)] // expired beyond the tolerance
+    [InlineData("https://other.example", 60, false)] // issued to another entity
+    public async Task Artifact_resolves_only_while_valid_and_for_its_entity(string? issuedTo, int expiresInSeconds, bool resolves)
     {
         var fakes = new Fakes();
-        var store = new SamlInMemoryArtifactStore();
-        await store.Store("art", Data(SpEntityId, Now.AddSeconds(expiresInSeconds)));
-        var generator = CreateGenerator(fakes, store);
-
-        var first = await generator.CreateSoapBindingResponse(Resolve(SpEntityId), "https://idp.example");
-        var signedXml = fakes.SignedXml;
-        var second = await generator.CreateSoapBindingResponse(Resolve(SpEntityId), "https://idp.example");
-
-        var response = ArtifactResponse(first);
-        Assert.Equal("urn:oasis:names:tc:SAML:2.0:status:Success", StatusCode(response));
-        Assert.Equal("_resolve1", response.GetAttribute("InResponseTo"));
-        Assert.Equal("_lr1", response["LogoutRequest", ProtocolNs]?.GetAttribute("ID"));
-        Assert.Equal("LogoutRequest", ((SamlArtifactResponse)first.Message).SamlMessageType);
-        // The signature is made once the stored message is inside, so it covers it.
-        Assert.Contains("_lr1", signedXml);
-
-        Assert.Equal("urn:oasis:names:tc:SAML:2.0:status:Requester", StatusCode(ArtifactResponse(second)));
-    }
-
-    [Theory]
-    [InlineData(null, 60)] // unknown
-    [InlineData(SpEntityId, -60)] // expired beyond the tolerance
-    [InlineData("https://other.example", 60)] // issued to another entity
-    public async Task Unresolvable_artifact_answers_requester_without_a_message(string? issuedTo, int expiresInSeconds)
-    {
         var store = new SamlInMemoryArtifactStore();
         if (issuedTo != null)
         {
             await store.Store("art", Data(issuedTo, Now.AddSeconds(expiresInSeconds)));
         }
 
-        var result = await CreateGenerator(new Fakes(), store).CreateSoapBindingResponse(Resolve(SpEntityId), "https://idp.example");
+        var result = await CreateGenerator(fakes, store).CreateSoapBindingResponse(Resolve(SpEntityId), "https://idp.example");
 
         var response = ArtifactResponse(result);
-        Assert.Equal("urn:oasis:names:tc:SAML:2.0:status:Requester", StatusCode(response));
-        Assert.Null(response["LogoutRequest", ProtocolNs]);
+        Assert.Equal(resolves ? "urn:oasis:names:tc:SAML:2.0:status:Success" : "urn:oasis:names:tc:SAML:2.0:status:Requester", StatusCode(response));
+        Assert.Equal(resolves, response["LogoutRequest", ProtocolNs] != null);
+        // The signature is made once the stored message is inside, so it covers it.
+        Assert.Equal(resolves, fakes.SignedXml.Contains("_lr1"));
+        // Used once, whatever the outcome.
         Assert.Null(await store.Get("art"));
     }
 

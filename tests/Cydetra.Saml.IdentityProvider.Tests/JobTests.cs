@@ -56,6 +56,9 @@ public class JobTests
         }
         var ars = (XmlElement)document.SelectSingleNode("//md:ArtifactResolutionService", ns);
         Assert.Equal(("0", $"{Idp}/saml/ars"), (ars.GetAttribute("index"), ars.GetAttribute("Location")));
+        // The schema fixes the order of the descriptor's children.
+        Assert.Equal(new[] { "KeyDescriptor", "ArtifactResolutionService", "SingleLogoutService", "NameIDFormat", "SingleSignOnService" },
+            ars.ParentNode.ChildNodes.OfType<XmlElement>().Select(x => x.LocalName).Distinct());
 
         Assert.Equal(405, (await f.Send("POST", "/saml")).Response.StatusCode);
     }

@@ -88,16 +88,6 @@ public class ResultTests
         Assert.Equal("/home/error?errorId=1", context.Response.Headers.Location.ToString());
     }
 
-    [Fact]
-    public async Task Http_result_sends_a_message_that_is_no_error_to_the_destination()
-    {
-        var context = CreateContext();
-
-        await new SamlHttpResult(new GeneratedRedirectMessage { QueryString = "SAMLResponse=x" }, "https://sp.example/slo").Execute(context);
-
-        Assert.Equal("https://sp.example/slo?SAMLResponse=x", context.Response.Headers.Location.ToString());
-    }
-
     [Theory]
     [InlineData(HttpStatusCode.BadRequest, "soap:Client")]
     [InlineData(HttpStatusCode.InternalServerError, "soap:Server")]

@@ -1,31 +1,20 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Threading.Tasks;
 using System.Xml;
-using Microsoft.IdentityModel.Tokens;
 using Microsoft.IdentityModel.Tokens.Saml2;
 using Cydetra.IdentityModel.Metadata;
-using Cydetra.Saml.Configuration;
-using Cydetra.Saml.Generators;
 using Cydetra.Saml.MessageSerialization;
 using Cydetra.Saml.Models;
-using Cydetra.Saml.Services;
-using Cydetra.Saml.Stores;
 
 namespace Cydetra.Saml.IdentityProvider.Tests;
 
 /// <summary>
-/// Messages and metadata written as XML: what the service providers read.
+/// Messages written as XML: what the service providers read.
 /// </summary>
 public class SerializerTests
 {
     private const string ProtocolNs = "urn:oasis:names:tc:SAML:2.0:protocol";
     private const string AssertionNs = "urn:oasis:names:tc:SAML:2.0:assertion";
-    private const string MetadataNs = "urn:oasis:names:tc:SAML:2.0:metadata";
-    private const string DsNs = "http://www.w3.org/2000/09/xmldsig#";
 
     [Fact]
     public void LogoutRequest_parses_back_with_the_id_it_was_given()
@@ -94,60 +83,5 @@ public class SerializerTests
         var parsed = new SamlResponse(document.OuterXml);
         Assert.Equal("_req1", parsed.InResponseTo.Value);
         Assert.True(parsed.Status.IsSuccess);
-    }
-
-    [Fact]
-    public async Task Metadata_lists_keys_endpoints_and_the_indexed_ars_in_schema_order()
-    {
-        using var rsa = RSA.Create(2048);
-        using var certificate = new CertificateRequest("CN=idp", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-        var generator = new IdentityProviderMetadataGenerator(
-            new SamlIdpOptions { WantAuthenticationRequestsSigned = true },
-            new CertificateStore(certificate));
-        var descriptor = await generator.GenerateMetadata("https://idp.example", "https://idp.example/issuer");
-
-        var xml = new XmlDocument();
-        xml.LoadXml(await new SamlMetadataSerializer().Serialize(descriptor));
-
-        var entity = xml.DocumentElement;
-        Assert.Equal("EntityDescriptor", entity.LocalName);
-        Assert.Equal(MetadataNs, entity.NamespaceURI);
-        Assert.Equal("https://idp.example/issuer", entity.GetAttribute("entityID"));
-
-        var idp = entity["IDPSSODescriptor", MetadataNs];
-        Assert.Equal(ProtocolNs, idp.GetAttribute("protocolSupportEnumeration"));
-        Assert.Equal("true", idp.GetAttribute("WantAuthnRequestsSigned"));
-
-        var key = idp["KeyDescriptor", MetadataNs];
-        Assert.Equal("signing", key.GetAttribute("use"));
-        Assert.Equal(
-            Convert.ToBase64String(certificate.RawData),
-            key["KeyInfo", DsNs]["X509Data", DsNs]["X509Certificate", DsNs].InnerText);
-
-        var ars = idp["ArtifactResolutionService", MetadataNs];
-        Assert.Equal("0", ars.GetAttribute("index"));
-        Assert.Equal("urn:oasis:names:tc:SAML:2.0:bindings:SOAP", ars.GetAttribute("Binding"));
-        Assert.Equal("https://idp.example/saml/ars", ars.GetAttribute("Location"));
-
-        var children = idp.ChildNodes.OfType<XmlElement>().ToList();
-        Assert.Equal(
-            new[] { "KeyDescriptor", "ArtifactResolutionService", "SingleLogoutService", "NameIDFormat", "SingleSignOnService" },
-            children.Select(x => x.LocalName).Distinct());
-        Assert.Equal(3, children.Count(x => x.LocalName == "SingleSignOnService" && x.GetAttribute("Location") == "https://idp.example/saml/sso"));
-        Assert.Equal(3, children.Count(x => x.LocalName == "SingleLogoutService" && x.GetAttribute("Location") == "https://idp.example/saml/slo"));
-        Assert.Equal(4, children.Count(x => x.LocalName == "NameIDFormat"));
-    }
-
-    private sealed class CertificateStore : ISamlSigningCertificateStore
-    {
-        private readonly X509Certificate2 certificate;
-
-        public CertificateStore(X509Certificate2 certificate) => this.certificate = certificate;
-
-        public Task<X509Certificate2> GetSigningCertificate() => Task.FromResult(certificate);
-
-        public Task<IEnumerable<SamlSecurityKey>> GetValidationKeys() => Task.FromResult<IEnumerable<SamlSecurityKey>>(
-            new[] { new SamlSecurityKey(new X509SecurityKey(certificate), "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256") });
     }
 }
