@@ -1,8 +1,8 @@
 namespace Cydetra.Saml.Configuration
 {
     /// <summary>
-    /// Options for the identity provider's metadata document. It has no settings yet; it is handed
-    /// to the metadata generator so the document can be shaped without changing its signature.
+    /// Options for the identity provider's metadata document. It has no settings; the metadata
+    /// generator is only handed it.
     /// </summary>
     public class SamlMetadataOptions
     {

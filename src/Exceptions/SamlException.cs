@@ -15,9 +15,5 @@ namespace Cydetra.Saml.Exceptions
         public SamlException(string message) : base(message)
         {
         }
-
-        public SamlException(string message, Exception innerException) : base(message, innerException)
-        {
-        }
     }
 }

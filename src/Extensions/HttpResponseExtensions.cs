@@ -6,18 +6,14 @@ namespace Cydetra.Saml.Extensions
     {
         /// <summary>
         /// Sets the content security policy, and the older X-Content-Security-Policy header for
-        /// browsers that only know that one. A header that is already set is left as it is.
+        /// browsers that only know that one.
         /// </summary>
         public static void AddCspHeaders(this HttpResponse response, string policy, bool addDeprecatedHeader)
         {
-            if (!response.Headers.ContainsKey("Content-Security-Policy"))
+            response.Headers.ContentSecurityPolicy = policy;
+            if (addDeprecatedHeader)
             {
-                response.Headers.Append("Content-Security-Policy", policy);
-            }
-
-            if (addDeprecatedHeader && !response.Headers.ContainsKey("X-Content-Security-Policy"))
-            {
-                response.Headers.Append("X-Content-Security-Policy", policy);
+                response.Headers["X-Content-Security-Policy"] = policy;
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.AspNetCore.WebUtilities;
@@ -49,8 +50,7 @@ namespace Cydetra.Saml.Extensions
         {
             // Only http(s) is accepted: on Unix a bare path such as "/slo" parses as an absolute
             // file URI, which has no origin.
-            if (url != null
-                && Uri.TryCreate(url, UriKind.Absolute, out var uri)
+            if (Uri.TryCreate(url, UriKind.Absolute, out var uri)
                 && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
             {
                 return uri.Scheme + "://" + uri.Authority;
@@ -60,48 +60,15 @@ namespace Cydetra.Saml.Extensions
         }
 
         /// <summary>
-        /// True only for a URL on this site: "/" or "/path" (not "//host" or "/\host"), or "~/path"
-        /// (not "~//host" or "~/\host"). Control characters are refused because browsers drop some
+        /// True only for a path on this site: "/" or "/path", not "//host" or "/\host", which
+        /// browsers read as another site. Control characters are refused because browsers drop some
         /// of them, which could turn "/\t/host" into "//host".
         /// </summary>
         public static bool IsLocalUrl(this string url)
         {
-            if (string.IsNullOrEmpty(url))
-            {
-                return false;
-            }
-
-            if (url[0] == '/')
-            {
-                if (url.Length == 1)
-                {
-                    return true;
-                }
-
-                if (url[1] == '/' || url[1] == '\\')
-                {
-                    return false;
-                }
-
-                return !HasControlCharacter(url, 1);
-            }
-
-            if (url[0] == '~' && url.Length > 1 && url[1] == '/')
-            {
-                if (url.Length == 2)
-                {
-                    return true;
-                }
-
-                if (url[2] == '/' || url[2] == '\\')
-                {
-                    return false;
-                }
-
-                return !HasControlCharacter(url, 2);
-            }
-
-            return false;
+            return url.StartsWith('/')
+                   && (url.Length == 1 || (url[1] != '/' && url[1] != '\\'))
+                   && !url.Any(char.IsControl);
         }
 
         /// <summary>
@@ -118,8 +85,6 @@ namespace Cydetra.Saml.Extensions
         /// </summary>
         public static string CreateSha256Hash(this string value)
         {
-            if (value == null) throw new ArgumentNullException(nameof(value));
-
             return Base64UrlTextEncoder.Encode(SHA256.HashData(Encoding.UTF8.GetBytes(value)));
         }
 
@@ -129,8 +94,6 @@ namespace Cydetra.Saml.Extensions
         /// </summary>
         public static string CreateCspHash(this string value)
         {
-            if (value == null) throw new ArgumentNullException(nameof(value));
-
             return "sha256-" + Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(value)));
         }
 
@@ -141,19 +104,6 @@ namespace Cydetra.Saml.Extensions
         {
             var utc = dateTime.Kind == DateTimeKind.Local ? dateTime.ToUniversalTime() : dateTime;
             return utc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
-        }
-
-        private static bool HasControlCharacter(string value, int start)
-        {
-            for (var i = start; i < value.Length; i++)
-            {
-                if (char.IsControl(value[i]))
-                {
-                    return true;
-                }
-            }
-
-            return false;
         }
     }
 }

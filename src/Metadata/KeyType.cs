@@ -6,7 +6,6 @@ namespace Cydetra.IdentityModel.Metadata
     public enum KeyType
     {
         Unspecified,
-        Signing,
-        Encryption
+        Signing
     }
 }

@@ -20,7 +20,7 @@ namespace Cydetra.Saml.Models
             var root = LoadProtocolElement(xml, "ArtifactResolve");
             this.ReadMessage(root);
 
-            var artifact = GetChild(root, ProtocolNamespace, "Artifact")
+            var artifact = root["Artifact", ProtocolNamespace]
                            ?? throw new SamlException("ArtifactResolve has no Artifact");
             this.Artifact = artifact.InnerText.Trim();
         }

@@ -23,20 +23,25 @@ namespace Cydetra.Saml.Models
             var root = LoadProtocolElement(xml, "ArtifactResponse");
             this.ReadResponse(root);
 
-            // The schema puts the carried message after Status, as the last element; it is absent
-            // when the artifact could not be resolved.
-            var status = GetChild(root, ProtocolNamespace, "Status");
-            var message = root.ChildNodes
-                .OfType<XmlElement>()
-                .SkipWhile(x => x != status)
-                .Skip(1)
-                .FirstOrDefault();
-
+            var message = GetCarriedMessage(root);
             if (message != null)
             {
                 this.SamlMessageType = message.LocalName;
                 this.SamlMessageXml = GetStandaloneXml(message);
             }
+        }
+
+        /// <summary>
+        /// The message an ArtifactResponse element carries, or null. The schema puts it after
+        /// Status, as the last element; it is absent when the artifact could not be resolved.
+        /// </summary>
+        internal static XmlElement GetCarriedMessage(XmlElement root)
+        {
+            return root.ChildNodes
+                .OfType<XmlElement>()
+                .SkipWhile(x => !(x.NamespaceURI == ProtocolNamespace && x.LocalName == "Status"))
+                .Skip(1)
+                .FirstOrDefault();
         }
 
         /// <summary>

@@ -39,20 +39,7 @@ namespace Cydetra.Saml.Models
         /// </summary>
         private protected static XmlElement LoadProtocolElement(string xml, params string[] localNames)
         {
-            if (xml == null) throw new ArgumentNullException(nameof(xml));
-
-            // The message comes from outside: no DTD and no resolver, so it cannot expand entities
-            // or make the server fetch anything.
-            var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
-            // Whitespace is kept so that XML cut out of the message still matches its signature.
-            var document = new XmlDocument { XmlResolver = null, PreserveWhitespace = true };
-            using (var stringReader = new StringReader(xml))
-            using (var reader = XmlReader.Create(stringReader, settings))
-            {
-                document.Load(reader);
-            }
-
-            var root = document.DocumentElement;
+            var root = LoadXml(xml).DocumentElement;
             if (root.NamespaceURI != ProtocolNamespace || !localNames.Contains(root.LocalName))
             {
                 throw new SamlException(
@@ -60,6 +47,26 @@ namespace Cydetra.Saml.Models
             }
 
             return root;
+        }
+
+        /// <summary>
+        /// Loads a received message.
+        /// </summary>
+        internal static XmlDocument LoadXml(string xml)
+        {
+            // The message comes from outside: no DTD and no resolver, so it cannot expand entities
+            // or make the server fetch anything.
+            var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
+            // Whitespace is kept so that signatures over the message, or over XML cut out of it,
+            // still verify.
+            var document = new XmlDocument { XmlResolver = null, PreserveWhitespace = true };
+            using (var stringReader = new StringReader(xml))
+            using (var reader = XmlReader.Create(stringReader, settings))
+            {
+                document.Load(reader);
+            }
+
+            return document;
         }
 
         /// <summary>
@@ -78,7 +85,7 @@ namespace Cydetra.Saml.Models
             var destination = GetAttribute(root, "Destination");
             this.Destination = destination != null ? new Uri(destination) : null;
 
-            var issuer = GetChild(root, AssertionNamespace, "Issuer");
+            var issuer = root["Issuer", AssertionNamespace];
             // An entity ID is a URI, so surrounding whitespace is not part of it.
             this.Issuer = issuer != null ? new EntityId(issuer.InnerText.Trim()) : null;
         }
@@ -88,10 +95,9 @@ namespace Cydetra.Saml.Models
         /// </summary>
         private protected static SamlResponseStatus ReadStatus(XmlElement root)
         {
-            var status = GetChild(root, ProtocolNamespace, "Status")
+            var status = root["Status", ProtocolNamespace]
                          ?? throw new SamlException($"{root.LocalName} has no Status");
-            var statusCode = GetChild(status, ProtocolNamespace, "StatusCode");
-            var value = statusCode != null ? GetAttribute(statusCode, "Value") : null;
+            var value = status["StatusCode", ProtocolNamespace]?.GetAttributeNode("Value")?.Value;
             if (value == null)
             {
                 throw new SamlException($"{root.LocalName} Status has no StatusCode value");
@@ -100,33 +106,18 @@ namespace Cydetra.Saml.Models
             // Only the top-level code is kept; a nested second-level code only refines it.
             return new SamlResponseStatus(value)
             {
-                StatusMessage = GetChild(status, ProtocolNamespace, "StatusMessage")?.InnerText
+                StatusMessage = status["StatusMessage", ProtocolNamespace]?.InnerText
             };
         }
 
         /// <summary>
-        /// Reads a saml2:NameID element with its optional Format and qualifiers.
+        /// Reads a saml2:NameID element with its optional Format; only the value and format are
+        /// compared or stored later, so the qualifiers are not read.
         /// </summary>
         private protected static Saml2NameIdentifier ReadNameId(XmlElement nameId)
         {
             var format = GetAttribute(nameId, "Format");
-            var nameIdentifier = new Saml2NameIdentifier(
-                nameId.InnerText,
-                format != null ? new Uri(format, UriKind.RelativeOrAbsolute) : null);
-
-            var nameQualifier = GetAttribute(nameId, "NameQualifier");
-            if (nameQualifier != null)
-            {
-                nameIdentifier.NameQualifier = nameQualifier;
-            }
-
-            var spNameQualifier = GetAttribute(nameId, "SPNameQualifier");
-            if (spNameQualifier != null)
-            {
-                nameIdentifier.SPNameQualifier = spNameQualifier;
-            }
-
-            return nameIdentifier;
+            return new Saml2NameIdentifier(nameId.InnerText, format != null ? new Uri(format) : null);
         }
 
         /// <summary>
@@ -154,16 +145,6 @@ namespace Cydetra.Saml.Models
             }
 
             return copy.OuterXml;
-        }
-
-        /// <summary>
-        /// The first child element with the given namespace and local name, or null.
-        /// </summary>
-        private protected static XmlElement GetChild(XmlElement parent, string namespaceUri, string localName)
-        {
-            return parent.ChildNodes
-                .OfType<XmlElement>()
-                .FirstOrDefault(x => x.NamespaceURI == namespaceUri && x.LocalName == localName);
         }
 
         /// <summary>

@@ -80,7 +80,7 @@ namespace Cydetra.Saml.Models
             var acsIndex = GetAttribute(root, "AssertionConsumerServiceIndex");
             this.AssertionConsumimgServiceIndex = acsIndex != null ? XmlConvert.ToInt32(acsIndex) : null;
 
-            var nameIdPolicy = GetChild(root, ProtocolNamespace, "NameIDPolicy");
+            var nameIdPolicy = root["NameIDPolicy", ProtocolNamespace];
             if (nameIdPolicy != null)
             {
                 this.NameIdPolicy = new SamlNameIdPolicy { Format = GetAttribute(nameIdPolicy, "Format") };
@@ -88,13 +88,11 @@ namespace Cydetra.Saml.Models
 
             // Only a plain NameID is read; a subject identified otherwise (BaseID, EncryptedID)
             // is left out, so no particular subject is requested.
-            var subjectNameId = GetChild(root, AssertionNamespace, "Subject") is XmlElement subject
-                ? GetChild(subject, AssertionNamespace, "NameID")
-                : null;
+            var subjectNameId = root["Subject", AssertionNamespace]?["NameID", AssertionNamespace];
             this.Subject = subjectNameId != null ? new Saml2Subject(ReadNameId(subjectNameId)) : null;
 
             // LogoutRequest
-            var nameId = GetChild(root, AssertionNamespace, "NameID");
+            var nameId = root["NameID", AssertionNamespace];
             this.NameId = nameId != null ? ReadNameId(nameId) : null;
             this.NotOnOrAfter = GetAttribute(root, "NotOnOrAfter");
             this.Reason = GetAttribute(root, "Reason");

@@ -21,8 +21,6 @@ namespace Cydetra.Saml.Validation
         /// </summary>
         public SamlValidationResult(ValidatedSamlMessage validatedMessage, string error, string errorDescription, string debugDetails = null)
         {
-            if (string.IsNullOrWhiteSpace(error)) throw new ArgumentNullException(nameof(error));
-
             this.ValidatedMessage = validatedMessage;
             this.Error = error;
             this.ErrorDescription = errorDescription;

@@ -71,16 +71,6 @@ namespace Cydetra.Saml.Validation
         public string RootUrl { get; set; }
 
         /// <summary>
-        /// Entity ID of this identity provider.
-        /// </summary>
-        public string IssuerUri { get; set; }
-
-        /// <summary>
-        /// SigAlg of a redirect binding message.
-        /// </summary>
-        public string SignatureAlgorithm { get; set; }
-
-        /// <summary>
         /// Signature of a redirect binding message, base64 encoded.
         /// </summary>
         public string Signature { get; set; }

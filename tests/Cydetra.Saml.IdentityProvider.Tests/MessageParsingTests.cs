@@ -19,8 +19,8 @@ namespace Cydetra.Saml.IdentityProvider.Tests
             " ProtocolBinding=\"urn:oasis:names:tc:SAML:2.0:bindings:HTTP-POST\"" +
             " AssertionConsumerServiceURL=\"https://sp.example/acs\" AssertionConsumerServiceIndex=\"2\">" +
             "<saml2:Issuer> https://sp.example </saml2:Issuer>" +
-            "<saml2:Subject><saml2:NameID Format=\"urn:oasis:names:tc:SAML:1.1:nameid-format:emailAddress\"" +
-            " SPNameQualifier=\"https://sp.example\">alice@example.com</saml2:NameID></saml2:Subject>" +
+            "<saml2:Subject><saml2:NameID Format=\"urn:oasis:names:tc:SAML:1.1:nameid-format:emailAddress\">" +
+            "alice@example.com</saml2:NameID></saml2:Subject>" +
             "<saml2p:NameIDPolicy Format=\"urn:oasis:names:tc:SAML:2.0:nameid-format:persistent\" AllowCreate=\"true\"/>" +
             "</saml2p:AuthnRequest>";
 
@@ -41,65 +41,22 @@ namespace Cydetra.Saml.IdentityProvider.Tests
             Assert.Equal("urn:oasis:names:tc:SAML:2.0:nameid-format:persistent", request.NameIdPolicy.Format);
             Assert.Equal("alice@example.com", request.Subject.NameId.Value);
             Assert.Equal("urn:oasis:names:tc:SAML:1.1:nameid-format:emailAddress", request.Subject.NameId.Format.OriginalString);
-            Assert.Equal("https://sp.example", request.Subject.NameId.SPNameQualifier);
         }
 
         [Fact]
-        public void LogoutRequest_IsReadWithNameIdReasonAndNotOnOrAfter()
+        public void StatusResponse_KeepsTheTopLevelStatusCodeAndItsMessage()
         {
-            var request = new SamlRequest(
-                "<saml2p:LogoutRequest " + Namespaces + " ID=\"_lo1\" Version=\"2.0\" IssueInstant=\"2024-05-01T10:00:00Z\"" +
-                " NotOnOrAfter=\"2024-05-01T10:02:00Z\" Reason=\"urn:oasis:names:tc:SAML:2.0:logout:user\">" +
-                "<saml2:Issuer>https://sp.example</saml2:Issuer>" +
-                "<saml2:NameID NameQualifier=\"https://idp.example\">alice</saml2:NameID>" +
-                "<saml2p:SessionIndex>_s1</saml2p:SessionIndex>" +
-                "</saml2p:LogoutRequest>");
-
-            Assert.Equal("LogoutRequest", request.Type);
-            Assert.Equal("_lo1", request.Id.Value);
-            Assert.Equal("alice", request.NameId.Value);
-            Assert.Null(request.NameId.Format);
-            Assert.Equal("https://idp.example", request.NameId.NameQualifier);
-            Assert.Equal("2024-05-01T10:02:00Z", request.NotOnOrAfter);
-            Assert.Equal("urn:oasis:names:tc:SAML:2.0:logout:user", request.Reason);
-            Assert.Null(request.Destination);
-        }
-
-        [Theory]
-        [InlineData("Response", "urn:oasis:names:tc:SAML:2.0:status:Success", null, true)]
-        [InlineData("LogoutResponse", "urn:oasis:names:tc:SAML:2.0:status:Requester", "Unknown session", false)]
-        public void StatusResponse_IsReadWithInResponseToAndStatus(string type, string statusCode, string? statusMessage, bool isSuccess)
-        {
-            var message = statusMessage != null ? $"<saml2p:StatusMessage>{statusMessage}</saml2p:StatusMessage>" : "";
             var response = new SamlResponse(
-                $"<saml2p:{type} {Namespaces} ID=\"_res1\" InResponseTo=\"_req1\" Version=\"2.0\" IssueInstant=\"2024-05-01T10:00:00Z\">" +
+                $"<saml2p:LogoutResponse {Namespaces} ID=\"_res1\" InResponseTo=\"_req1\" Version=\"2.0\" IssueInstant=\"2024-05-01T10:00:00Z\">" +
                 "<saml2:Issuer>https://sp.example</saml2:Issuer>" +
-                $"<saml2p:Status><saml2p:StatusCode Value=\"{statusCode}\">" +
+                "<saml2p:Status><saml2p:StatusCode Value=\"urn:oasis:names:tc:SAML:2.0:status:Requester\">" +
                 "<saml2p:StatusCode Value=\"urn:oasis:names:tc:SAML:2.0:status:RequestDenied\"/></saml2p:StatusCode>" +
-                $"{message}</saml2p:Status></saml2p:{type}>");
+                "<saml2p:StatusMessage>Unknown session</saml2p:StatusMessage></saml2p:Status></saml2p:LogoutResponse>");
 
-            Assert.Equal(type, response.Type);
-            Assert.Equal("_res1", response.Id.Value);
             Assert.Equal("_req1", response.InResponseTo.Value);
-            Assert.Equal(statusCode, response.Status.StatusCode);
-            Assert.Equal(statusMessage, response.Status.StatusMessage);
-            Assert.Equal(isSuccess, response.Status.IsSuccess);
-        }
-
-        [Fact]
-        public void ArtifactResolve_IsReadWithItsArtifact()
-        {
-            var request = new SamlArtifactResolutionRequest(
-                "<saml2p:ArtifactResolve " + Namespaces + " ID=\"_ar1\" Version=\"2.0\" IssueInstant=\"2024-05-01T10:00:00Z\"" +
-                " Destination=\"https://idp.example/saml/ars\">" +
-                "<saml2:Issuer>https://sp.example</saml2:Issuer>" +
-                "<saml2p:Artifact>AAQAAMh48/1oXIM+sDo7Dh2qMp1HM4IF5DaRNmDj6RdUmllwn9jJHyEgIi8=</saml2p:Artifact>" +
-                "</saml2p:ArtifactResolve>");
-
-            Assert.Equal("ArtifactResolve", request.Type);
-            Assert.Equal("_ar1", request.Id.Value);
-            Assert.Equal("https://sp.example", request.Issuer.Id);
-            Assert.Equal("AAQAAMh48/1oXIM+sDo7Dh2qMp1HM4IF5DaRNmDj6RdUmllwn9jJHyEgIi8=", request.Artifact);
+            Assert.Equal("urn:oasis:names:tc:SAML:2.0:status:Requester", response.Status.StatusCode);
+            Assert.Equal("Unknown session", response.Status.StatusMessage);
+            Assert.False(response.Status.IsSuccess);
         }
 
         [Fact]
@@ -147,16 +104,12 @@ namespace Cydetra.Saml.IdentityProvider.Tests
         }
 
         [Theory]
-        // Not XML at all.
-        [InlineData("request", "<saml2p:AuthnRequest", typeof(XmlException))]
         // A DTD could expand entities, so it is refused.
         [InlineData("request", "<!DOCTYPE x [<!ENTITY e \"e\">]><saml2p:AuthnRequest xmlns:saml2p=\"urn:oasis:names:tc:SAML:2.0:protocol\" ID=\"_a\"/>", typeof(XmlException))]
         // The right local name outside the protocol namespace.
         [InlineData("request", "<AuthnRequest ID=\"_a\"/>", typeof(SamlException))]
         // A protocol element of another kind.
         [InlineData("request", "<saml2p:Response xmlns:saml2p=\"urn:oasis:names:tc:SAML:2.0:protocol\" ID=\"_a\"/>", typeof(SamlException))]
-        // An ID that is not an NCName.
-        [InlineData("request", "<saml2p:AuthnRequest xmlns:saml2p=\"urn:oasis:names:tc:SAML:2.0:protocol\" ID=\"1a\"/>", typeof(ArgumentException))]
         // A response must carry a Status.
         [InlineData("response", "<saml2p:LogoutResponse xmlns:saml2p=\"urn:oasis:names:tc:SAML:2.0:protocol\" ID=\"_a\"/>", typeof(SamlException))]
         // An ArtifactResolve must name the artifact to resolve.

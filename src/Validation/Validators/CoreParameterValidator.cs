@@ -30,7 +30,8 @@ namespace Cydetra.Saml.Validation.Validators
             var validatedMessage = previousResult.ValidatedMessage;
 
             // Until the message is parsed, its kind is known only from the parameter it came in.
-            bool isResponse = validatedMessage.BindingType != ArtifactBinding && validatedMessage.Raw?["SAMLRequest"] == null;
+            var isArtifact = validatedMessage.BindingType == ArtifactBinding;
+            bool isResponse = !isArtifact && validatedMessage.Raw["SAMLRequest"] == null;
             string error = isResponse ? "Invalid SAML Response" : "Invalid SAML Request";
 
             XmlElement messageElement;
@@ -41,27 +42,21 @@ namespace Cydetra.Saml.Validation.Validators
                 // checked is the message it carries. DecodedRawSamlMessage keeps the
                 // ArtifactResponse, because the AuthnRequest step of the sign-on chain unwraps it
                 // itself.
-                messageElement = GetSamlMessageElement(LoadXml(validatedMessage.DecodedRawSamlMessage));
+                messageElement = GetSamlMessageElement(validatedMessage.DecodedRawSamlMessage);
                 if (messageElement == null)
                 {
                     return Invalid(validatedMessage, error, "ArtifactResponse carries no SAML message");
                 }
 
-                if (validatedMessage.BindingType == ArtifactBinding)
+                var xml = validatedMessage.DecodedRawSamlMessage;
+                if (isArtifact)
                 {
-                    var artifactResponse = new SamlArtifactResponse(validatedMessage.DecodedRawSamlMessage);
-                    isResponse = !artifactResponse.SamlMessageType.EndsWith("Request", StringComparison.Ordinal);
+                    isResponse = !messageElement.LocalName.EndsWith("Request", StringComparison.Ordinal);
                     error = isResponse ? "Invalid SAML Response" : "Invalid SAML Request";
-                    samlMessage = isResponse
-                        ? new SamlResponse(artifactResponse.SamlMessageXml)
-                        : new SamlRequest(artifactResponse.SamlMessageXml);
+                    xml = SamlMessage.GetStandaloneXml(messageElement);
                 }
-                else
-                {
-                    samlMessage = isResponse
-                        ? new SamlResponse(validatedMessage.DecodedRawSamlMessage)
-                        : new SamlRequest(validatedMessage.DecodedRawSamlMessage);
-                }
+
+                samlMessage = isResponse ? new SamlResponse(xml) : new SamlRequest(xml);
             }
             catch (Exception ex)
             {

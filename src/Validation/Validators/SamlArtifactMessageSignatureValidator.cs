@@ -1,8 +1,7 @@
 using System;
 using System.Linq;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
-using Cydetra.Saml.Exceptions;
+using Cydetra.Saml.Models;
 using Cydetra.Saml.Services;
 
 namespace Cydetra.Saml.Validation.Validators
@@ -34,19 +33,12 @@ namespace Cydetra.Saml.Validation.Validators
 
             var validatedMessage = previousResult.ValidatedMessage;
 
-            // Thrown rather than returned as invalid: without a service provider the chain was
-            // built in the wrong order.
-            if (validatedMessage.ServiceProvider == null)
-            {
-                throw new ValidatorException("Invalid Service Provider");
-            }
-
             var error = InvalidMessageError(validatedMessage.Message);
-            var certificates = validatedMessage.ServiceProvider.SigningCertificates ?? Array.Empty<X509Certificate2>();
+            var certificates = validatedMessage.ServiceProvider.SigningCertificates;
 
             // The signed element is the artifact message itself, not the message an
             // ArtifactResponse carries: that one is checked when it is validated in turn.
-            var messageElement = LoadXml(validatedMessage.DecodedRawSamlMessage).DocumentElement;
+            var messageElement = SamlMessage.LoadXml(validatedMessage.DecodedRawSamlMessage).DocumentElement;
 
             if (!HasEnvelopedSignature(messageElement))
             {

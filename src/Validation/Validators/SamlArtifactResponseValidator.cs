@@ -49,10 +49,10 @@ namespace Cydetra.Saml.Validation.Validators
                     $"Received InResponseTo: '{artifactResponse.InResponseTo?.Value}'. Expected: '{this.artifactRequestId.Value}'");
             }
 
-            if (artifactResponse.Status?.IsSuccess != true)
+            if (!artifactResponse.Status.IsSuccess)
             {
                 return Invalid(validatedMessage, Error, "ArtifactResponse status is not success",
-                    $"Received status: '{artifactResponse.Status?.StatusCode}' {artifactResponse.Status?.StatusMessage}");
+                    $"Received status: '{artifactResponse.Status.StatusCode}' {artifactResponse.Status.StatusMessage}");
             }
 
             return new SamlValidationResult(validatedMessage);

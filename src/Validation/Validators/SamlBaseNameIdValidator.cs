@@ -17,17 +17,15 @@ namespace Cydetra.Saml.Validation.Validators
     {
         private readonly bool requireAuthenticatedUser;
 
+        /// <summary>
+        /// nameIdService is what the subclass passes; it makes the user's NameID itself, so the
+        /// service is not kept.
+        /// </summary>
         protected SamlBaseNameIdValidator(ISamlNameIdService nameIdService, bool requireAuthenticatedUser, IValidator validator)
             : base(validator)
         {
-            this.NameIdService = nameIdService;
             this.requireAuthenticatedUser = requireAuthenticatedUser;
         }
-
-        /// <summary>
-        /// For subclasses that build the user's NameID from a claim.
-        /// </summary>
-        protected ISamlNameIdService NameIdService { get; }
 
         public override async Task<SamlValidationResult> Validate()
         {

@@ -4,9 +4,9 @@ using Cydetra.Saml.Models;
 namespace Cydetra.Saml.Validation.Validators
 {
     /// <summary>
-    /// Checks that the parsed message is a LogoutResponse with a status. A status other than
-    /// success is accepted: the service provider has answered, and iterative logout moves on to
-    /// the next one with the state its relay state names.
+    /// Checks that the parsed message is a LogoutResponse; parsing has already required its status.
+    /// A status other than success is accepted: the service provider has answered, and iterative
+    /// logout moves on to the next one with the state its relay state names.
     /// </summary>
     internal class SamlLogoutResponseValidator : ValidatorDecorator
     {
@@ -29,11 +29,6 @@ namespace Cydetra.Saml.Validation.Validators
             if (!(validatedMessage.Message is SamlResponse logoutResponse) || logoutResponse.Type != "LogoutResponse")
             {
                 return Invalid(validatedMessage, "Invalid SAML Response", "Invalid response type");
-            }
-
-            if (logoutResponse.Status == null)
-            {
-                return Invalid(validatedMessage, "Invalid SAML Response", "LogoutResponse is missing status");
             }
 
             return new SamlValidationResult(validatedMessage);

@@ -22,16 +22,17 @@ namespace Cydetra.Saml.Validation.Validators
         private readonly string bindingType;
         private readonly string rawUrl;
         private readonly string rootUrl;
-        private readonly string issuerUri;
         private readonly ClaimsPrincipal subject;
 
+        /// <summary>
+        /// issuerUri is what the callers pass; no step of the chains reads it.
+        /// </summary>
         public SamlRequestValidator(NameValueCollection parameters, string bindingType, string rawUrl, string rootUrl, string issuerUri, ClaimsPrincipal subject)
         {
             this.parameters = parameters ?? throw new ArgumentNullException(nameof(parameters));
             this.bindingType = bindingType ?? throw new ArgumentNullException(nameof(bindingType));
             this.rawUrl = rawUrl;
             this.rootUrl = rootUrl;
-            this.issuerUri = issuerUri;
             this.subject = subject;
         }
 
@@ -43,7 +44,6 @@ namespace Cydetra.Saml.Validation.Validators
                 Raw = this.parameters,
                 RawUrl = this.rawUrl,
                 RootUrl = this.rootUrl,
-                IssuerUri = this.issuerUri,
                 Subject = this.subject,
                 RelayState = this.parameters["RelayState"]
             };
@@ -74,7 +74,6 @@ namespace Cydetra.Saml.Validation.Validators
             if (this.bindingType == RedirectBinding)
             {
                 // Kept for the signature step, which checks the query string signature.
-                message.SignatureAlgorithm = this.parameters["SigAlg"];
                 message.Signature = this.parameters["Signature"];
             }
 

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Xml;
@@ -15,7 +14,6 @@ namespace Cydetra.Saml.Validation.Validators
     {
         private const string SoapBinding = "urn:oasis:names:tc:SAML:2.0:bindings:SOAP";
         private const string SoapNamespace = "http://schemas.xmlsoap.org/soap/envelope/";
-        private const string ProtocolNamespace = "urn:oasis:names:tc:SAML:2.0:protocol";
 
         private readonly string soapMessage;
         private readonly string rootUrl;
@@ -42,33 +40,23 @@ namespace Cydetra.Saml.Validation.Validators
                 RootUrl = this.rootUrl
             };
 
-            XmlDocument envelope;
+            XmlElement root;
             try
             {
-                // No DTD and no resolver, since the XML comes from outside; whitespace is kept so
-                // that the signature over the SAML message still verifies.
-                var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
-                envelope = new XmlDocument { XmlResolver = null, PreserveWhitespace = true };
-                using (var stringReader = new StringReader(this.soapMessage))
-                using (var reader = XmlReader.Create(stringReader, settings))
-                {
-                    envelope.Load(reader);
-                }
+                root = SamlMessage.LoadXml(this.soapMessage).DocumentElement;
             }
             catch (XmlException ex)
             {
                 return Result(message, "invalid_request", "Invalid SOAP message", ex.Message);
             }
 
-            var root = envelope.DocumentElement;
             if (root.NamespaceURI != SoapNamespace || root.LocalName != "Envelope")
             {
                 return Result(message, "invalid_request", "Invalid SOAP message", $"Received root element '{root.LocalName}' in namespace '{root.NamespaceURI}'");
             }
 
-            var body = Children(root).FirstOrDefault(x => x.NamespaceURI == SoapNamespace && x.LocalName == "Body");
-            var samlElement = body != null ? Children(body).FirstOrDefault() : null;
-            if (samlElement == null || samlElement.NamespaceURI != ProtocolNamespace
+            var samlElement = root["Body", SoapNamespace]?.ChildNodes.OfType<XmlElement>().FirstOrDefault();
+            if (samlElement == null || samlElement.NamespaceURI != SamlMessage.ProtocolNamespace
                 || (samlElement.LocalName != "ArtifactResolve" && samlElement.LocalName != "ArtifactResponse"))
             {
                 return Result(message, "invalid_request", "SOAP Body holds no ArtifactResolve or ArtifactResponse");
@@ -97,11 +85,6 @@ namespace Cydetra.Saml.Validation.Validators
         private static Task<SamlValidationResult> Result(ValidatedSamlMessage message, string error, string errorDescription, string debugDetails = null)
         {
             return Task.FromResult(new SamlValidationResult(message, error, errorDescription, debugDetails));
-        }
-
-        private static XmlElement[] Children(XmlElement parent)
-        {
-            return parent.ChildNodes.OfType<XmlElement>().ToArray();
         }
     }
 }

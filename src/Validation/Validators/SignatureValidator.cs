@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
-using Cydetra.Saml.Exceptions;
 using Cydetra.Saml.Models;
 using Cydetra.Saml.Services;
 
@@ -37,15 +35,8 @@ namespace Cydetra.Saml.Validation.Validators
 
             var validatedMessage = previousResult.ValidatedMessage;
 
-            // Thrown rather than returned as invalid: without a service provider the chain was
-            // built in the wrong order.
-            if (validatedMessage.ServiceProvider == null)
-            {
-                throw new ValidatorException("Invalid Service Provider");
-            }
-
             var error = InvalidMessageError(validatedMessage.Message);
-            var certificates = validatedMessage.ServiceProvider.SigningCertificates ?? Array.Empty<X509Certificate2>();
+            var certificates = validatedMessage.ServiceProvider.SigningCertificates;
 
             bool isSigned;
             bool isValid;
@@ -61,8 +52,8 @@ namespace Cydetra.Saml.Validation.Validators
             {
                 // POST and artifact: the enveloped signature of the message element, which for the
                 // artifact binding is the message inside the ArtifactResponse.
-                var messageElement = GetSamlMessageElement(LoadXml(validatedMessage.DecodedRawSamlMessage));
-                isSigned = messageElement != null && HasEnvelopedSignature(messageElement);
+                var messageElement = GetSamlMessageElement(validatedMessage.DecodedRawSamlMessage);
+                isSigned = HasEnvelopedSignature(messageElement);
                 isValid = isSigned && this.signatureValidationService.IsValidXmlSignature(messageElement, certificates);
             }
 

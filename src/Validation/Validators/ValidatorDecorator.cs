@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Xml;
@@ -14,7 +13,6 @@ namespace Cydetra.Saml.Validation.Validators
     /// </summary>
     internal abstract class ValidatorDecorator : IValidator
     {
-        private const string ProtocolNamespace = "urn:oasis:names:tc:SAML:2.0:protocol";
         private const string XmlDsigNamespace = "http://www.w3.org/2000/09/xmldsig#";
 
         private readonly IValidator validator;
@@ -66,40 +64,15 @@ namespace Cydetra.Saml.Validation.Validators
         }
 
         /// <summary>
-        /// Loads a received message. No DTD and no resolver, since the XML comes from outside;
-        /// whitespace is kept so that signatures over it still verify.
-        /// </summary>
-        protected static XmlDocument LoadXml(string xml)
-        {
-            var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
-            var document = new XmlDocument { XmlResolver = null, PreserveWhitespace = true };
-            using (var stringReader = new StringReader(xml))
-            using (var reader = XmlReader.Create(stringReader, settings))
-            {
-                document.Load(reader);
-            }
-
-            return document;
-        }
-
-        /// <summary>
         /// The SAML message element of a decoded message: the root, or for the artifact binding the
-        /// message the ArtifactResponse carries (the element after its Status). Null when an
-        /// ArtifactResponse carries nothing.
+        /// message the ArtifactResponse carries. Null when an ArtifactResponse carries nothing.
         /// </summary>
-        protected static XmlElement GetSamlMessageElement(XmlDocument document)
+        protected static XmlElement GetSamlMessageElement(string xml)
         {
-            var root = document.DocumentElement;
-            if (root == null || root.NamespaceURI != ProtocolNamespace || root.LocalName != "ArtifactResponse")
-            {
-                return root;
-            }
-
-            return root.ChildNodes
-                .OfType<XmlElement>()
-                .SkipWhile(x => !(x.NamespaceURI == ProtocolNamespace && x.LocalName == "Status"))
-                .Skip(1)
-                .FirstOrDefault();
+            var root = SamlMessage.LoadXml(xml).DocumentElement;
+            return root.NamespaceURI == SamlMessage.ProtocolNamespace && root.LocalName == "ArtifactResponse"
+                ? SamlArtifactResponse.GetCarriedMessage(root)
+                : root;
         }
 
         /// <summary>
