@@ -17,9 +17,6 @@ using Cydetra.Saml.Validation;
 
 namespace Cydetra.Saml.Endpoints;
 
-#pragma warning disable CA1062
-#pragma warning disable CA1848
-
 /// <summary>
 /// Routes the two SSO paths under the configured SAML endpoint: an AuthnRequest arrives at sso and
 /// is answered at once or, when the user must log in first, at sso/login once the host's login page
@@ -121,8 +118,9 @@ internal class SamlSingleSignOnEndpoint : ISamlEndpointHandler
                 return await CreateErrorResult("SAML SSO request carries neither SAMLRequest nor SAMLart", error: "Request validation failed", errorDescription: "Missing SAMLRequest or SAMLart parameter");
             }
 
+            // Null when the artifact could not be resolved; the resolution service logs why.
             ValidatedSamlMessage artifactResponse = await artifactResolutionService.ResolveArtifact(artifact, pathConfiguration.IssuerUri);
-            if (artifactResponse?.Message is null || string.IsNullOrWhiteSpace(artifactResponse.RawSamlMessage))
+            if (artifactResponse is null)
             {
                 return await CreateErrorResult("Failed to resolve artifact", error: "Request validation failed", errorDescription: "Unable to resolve artifact");
             }
@@ -171,19 +169,14 @@ internal class SamlSingleSignOnEndpoint : ISamlEndpointHandler
     private async Task<ISamlEndpointResult> ProcessLoginCallback(HttpContext context)
     {
         logger.LogDebug("Start SAML SSO login callback request");
-        NameValueCollection parameters;
-        if (context.Request.Method == HttpMethods.Get)
-        {
-            parameters = nameValueCollectionConverter.Convert(context.Request.Query);
-        }
-        else
+        if (context.Request.Method != HttpMethods.Get)
         {
             logger.LogWarning("Invalid HTTP method for SAML SSO endpoint.");
             return new SamlStatusCodeResult(HttpStatusCode.MethodNotAllowed);
         }
 
         // The parameter name comes from options, so it matches the name CreateLoginResult used.
-        string requestId = parameters.Get(options.UserInteraction.RequestIdParameter);
+        string requestId = context.Request.Query[options.UserInteraction.RequestIdParameter];
         if (requestId is null)
         {
             return await CreateErrorResult("SAML SSO login callback failed - missing request ID", error: "Request validation failed", errorDescription: "Missing request ID");
@@ -242,39 +235,22 @@ internal class SamlSingleSignOnEndpoint : ISamlEndpointHandler
     /// </summary>
     private async Task<ISamlEndpointResult> CreateSignOnResponse(ValidatedSamlMessage request)
     {
-        if (request.ResponseDestination is null)
+        // Validation chose the ACS among those with a Redirect, POST or Artifact binding.
+        GeneratedMessage generatedMessage = request.ResponseDestination.Binding switch
         {
-            return await CreateErrorResult("SAML SSO response failed - request missing response destination", request, "Request validation failed", "Missing response destination");
-        }
-
-        GeneratedMessage generatedMessage;
-        if (request.ResponseDestination.Binding == PostBinding)
-        {
-            generatedMessage = await responseGenerator.CreatePostBindingResponse(request, pathConfiguration.IssuerUri);
-        }
-        else if (request.ResponseDestination.Binding == RedirectBinding)
-        {
-            generatedMessage = await responseGenerator.CreateRedirectBindingResponse(request, pathConfiguration.IssuerUri);
-        }
-        else if (request.ResponseDestination.Binding == ArtifactBinding)
-        {
+            PostBinding => await responseGenerator.CreatePostBindingResponse(request, pathConfiguration.IssuerUri),
+            RedirectBinding => await responseGenerator.CreateRedirectBindingResponse(request, pathConfiguration.IssuerUri),
             // The metadata publishes the artifact resolution service at index 0.
-            generatedMessage = await responseGenerator.CreateArtifactBindingResponse(request, pathConfiguration.IssuerUri, 0);
-        }
-        else
-        {
-            return await CreateErrorResult("SAML SSO response failed - unsupported response binding", request, "Unsupported response binding", "Binding type of " + request.ResponseDestination.Binding + " is not supported");
-        }
+            _ => await responseGenerator.CreateArtifactBindingResponse(request, pathConfiguration.IssuerUri, 0)
+        };
 
-        if (generatedMessage is null || generatedMessage.IsError)
+        if (generatedMessage.IsError)
         {
-            // A missing message has no error of its own, and an error result needs one to be shown
-            // as an error.
             return await CreateErrorResult(
                 $"Failed to generate a SAML SSO response\n{new SingleSignOnResponseLog(request, generatedMessage)}",
                 request,
-                generatedMessage?.Error ?? "server_error",
-                generatedMessage?.ErrorDescription);
+                generatedMessage.Error,
+                generatedMessage.ErrorDescription);
         }
 
         // Added before the response is sent, so a later single logout includes this service
@@ -292,17 +268,13 @@ internal class SamlSingleSignOnEndpoint : ISamlEndpointHandler
     /// Reports the failure and shows it on the host's error page; every failed sign-on raises the
     /// failure event, including those rejected before a message was validated.
     /// </summary>
-    internal virtual async Task<ISamlEndpointResult> CreateErrorResult(
+    private async Task<ISamlEndpointResult> CreateErrorResult(
         string logMessage,
         ValidatedSamlMessage request = null,
         string error = "server_error",
-        string errorDescription = null,
-        bool logError = true)
+        string errorDescription = null)
     {
-        if (logError)
-        {
-            logger.LogError(request is null ? logMessage : $"{logMessage}\n{new ValidatedSamlMessageLog(request)}");
-        }
+        logger.LogError(request is null ? logMessage : $"{logMessage}\n{new ValidatedSamlMessageLog(request)}");
 
         await eventService.RaiseAsync(new SamlTokenIssuedFailureEvent(request, error, errorDescription));
 

@@ -4,7 +4,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using System.Xml;
 using Microsoft.Extensions.Logging;
-using Microsoft.IdentityModel.Tokens.Saml2;
 using Cydetra.Saml.Configuration;
 using Cydetra.Saml.MessageSerialization.Interfaces;
 using Cydetra.Saml.Models;
@@ -68,11 +67,9 @@ namespace Cydetra.Saml.Generators
 
         public async Task<GeneratedMessage> CreatePostBindingResponse(ValidatedSamlMessage request, string issuerUri)
         {
-            if (request == null) throw new ArgumentNullException(nameof(request));
-
             logger.LogDebug("Creating SAML post binding response");
 
-            var response = await BuildResponse(request, issuerUri);
+            var response = await CreateResponse(request, issuerUri);
             var responseXml = await CreateResponseXml(request, response, await signingCertificateStore.GetSigningCertificate(), signMessage: true);
 
             // The message is signed already: a certificate here would have the binding service sign
@@ -82,7 +79,6 @@ namespace Cydetra.Saml.Generators
                 Message = responseXml,
                 MessageParameter = "SAMLResponse",
                 RelayState = request.RelayState,
-                SigningOptions = signingOptions,
                 Destination = request.ResponseDestination.Location
             });
 
@@ -98,11 +94,9 @@ namespace Cydetra.Saml.Generators
 
         public async Task<GeneratedMessage> CreateRedirectBindingResponse(ValidatedSamlMessage request, string issuerUri)
         {
-            if (request == null) throw new ArgumentNullException(nameof(request));
-
             logger.LogDebug("Creating SAML redirect binding response");
 
-            var response = await BuildResponse(request, issuerUri);
+            var response = await CreateResponse(request, issuerUri);
             var signingCertificate = await signingCertificateStore.GetSigningCertificate();
 
             // The Redirect binding carries no XML signature on the message (an assertion keeps its
@@ -115,8 +109,7 @@ namespace Cydetra.Saml.Generators
                 MessageParameter = "SAMLResponse",
                 RelayState = request.RelayState,
                 SigningCertificate = signingCertificate,
-                SignatureAlgorithm = signingOptions.SignatureAlgorithm,
-                SigningOptions = signingOptions
+                SignatureAlgorithm = signingOptions.SignatureAlgorithm
             });
 
             return new GeneratedRedirectMessage
@@ -130,11 +123,9 @@ namespace Cydetra.Saml.Generators
 
         public async Task<GeneratedMessage> CreateArtifactBindingResponse(ValidatedSamlMessage request, string issuerUri, int arsEndpointIndex = 0)
         {
-            if (request == null) throw new ArgumentNullException(nameof(request));
-
             logger.LogDebug("Creating SAML artifact binding response");
 
-            var response = await BuildResponse(request, issuerUri);
+            var response = await CreateResponse(request, issuerUri);
             // The stored message is handed over whole in the ArtifactResponse, so it is signed as
             // for the POST binding.
             var responseXml = await CreateResponseXml(request, response, await signingCertificateStore.GetSigningCertificate(), signMessage: true);
@@ -188,7 +179,7 @@ namespace Cydetra.Saml.Generators
         /// last, when <paramref name="signMessage"/>, signs the message, so that signature covers
         /// the assertion as sent.
         /// </summary>
-        internal virtual async Task<XmlDocument> CreateResponseXml(
+        private async Task<XmlDocument> CreateResponseXml(
             ValidatedSamlMessage request,
             SamlResponse response,
             X509Certificate2 signingCertificate,
@@ -231,7 +222,7 @@ namespace Cydetra.Saml.Generators
         /// Stores the serialised response under the artifact so the destination entity can resolve
         /// it until its issue instant plus the configured artifact lifetime.
         /// </summary>
-        internal virtual async Task StoreArtifact(string destinationEntityId, SamlResponse response, XmlDocument responseXml, string artifact)
+        private async Task StoreArtifact(string destinationEntityId, SamlResponse response, XmlDocument responseXml, string artifact)
         {
             // As for requests, the creation time is the issue instant read back from the message:
             // failure is an error because the expiry cannot be computed without it.
@@ -252,17 +243,6 @@ namespace Cydetra.Saml.Generators
                 CreationTime = creationTime,
                 Expiration = creationTime.Add(samlOptions.ArtifactLifeTime)
             });
-        }
-
-        private async Task<SamlResponse> BuildResponse(ValidatedSamlMessage request, string issuerUri)
-        {
-            var response = await CreateResponse(request, issuerUri);
-
-            // A derived generator may leave the id unset (the sign-on generator does); every
-            // response needs one, to be signed and referenced.
-            response.Id ??= new Saml2Id();
-
-            return response;
         }
 
         /// <summary>

@@ -37,7 +37,6 @@ public abstract class GeneratedMessage
     /// <summary>
     /// Writes the message to the response in the form its binding needs.
     /// </summary>
-    /// <param name="context">The current HTTP context.</param>
     /// <param name="destination">The endpoint the message goes to.</param>
     public abstract Task SetResponse(HttpContext context, string destination);
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Text;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
@@ -33,8 +32,6 @@ public class GeneratedPostMessage : GeneratedMessage
     /// </summary>
     public override async Task SetResponse(HttpContext context, string destination)
     {
-        if (context == null) throw new ArgumentNullException(nameof(context));
-
         var cspOptions = CspOptions ?? new SamlCspOptions();
 
         // Only the auto-post script may run; everything else on the page is blocked. Browsers of
@@ -51,6 +48,6 @@ public class GeneratedPostMessage : GeneratedMessage
         // The page carries a signed message for one use; it must not be kept by the browser or a proxy.
         context.Response.AddNoCacheHeaders();
         context.Response.ContentType = "text/html; charset=utf-8";
-        await context.Response.WriteAsync(FormPostHtml ?? string.Empty, Encoding.UTF8);
+        await context.Response.WriteAsync(FormPostHtml, Encoding.UTF8);
     }
 }

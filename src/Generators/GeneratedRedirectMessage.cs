@@ -17,9 +17,6 @@ public class GeneratedRedirectMessage : GeneratedMessage
 
     public override Task SetResponse(HttpContext context, string destination)
     {
-        if (context == null) throw new ArgumentNullException(nameof(context));
-        if (destination == null) throw new ArgumentNullException(nameof(destination));
-
         // An endpoint may already carry its own query parameters; the message's are appended to them.
         var separator = destination.Contains('?', StringComparison.Ordinal) ? "&" : "?";
         context.Response.Redirect(destination + separator + QueryString);

@@ -1,6 +1,6 @@
-using System;
 using System.Text;
 using System.Threading.Tasks;
+using System.Xml;
 using Microsoft.AspNetCore.Http;
 using Cydetra.Saml.Extensions;
 
@@ -21,11 +21,21 @@ public class GeneratedSoapMessage : GeneratedMessage
     /// </summary>
     public override async Task SetResponse(HttpContext context, string destination)
     {
-        if (context == null) throw new ArgumentNullException(nameof(context));
-
         // The SOAP binding asks that SAML messages are not cached by proxies.
         context.Response.AddNoCacheHeaders();
         context.Response.ContentType = "text/xml; charset=utf-8";
-        await context.Response.WriteAsync(SoapEnvelope ?? string.Empty, Encoding.UTF8);
+        await context.Response.WriteAsync(SoapEnvelope, Encoding.UTF8);
+    }
+
+    /// <summary>
+    /// The message in the body of a SOAP 1.1 envelope.
+    /// </summary>
+    internal static string CreateEnvelope(XmlElement message)
+    {
+        var soapXml = new XmlDocument { PreserveWhitespace = true };
+        var envelope = soapXml.CreateElement("SOAP-ENV", "Envelope", "http://schemas.xmlsoap.org/soap/envelope/");
+        var body = soapXml.CreateElement("SOAP-ENV", "Body", envelope.NamespaceURI);
+        soapXml.AppendChild(envelope).AppendChild(body).AppendChild(soapXml.ImportNode(message, true));
+        return soapXml.OuterXml;
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using System.Xml;
 using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.Tokens.Saml2;
 using Cydetra.IdentityModel.Metadata;
@@ -19,8 +18,6 @@ namespace Cydetra.Saml.Generators
     /// </summary>
     public class SamlArtifactResolutionRequestGenerator : ISamlArtifactResolutionRequestGenerator
     {
-        private const string SoapEnvelopeNamespace = "http://schemas.xmlsoap.org/soap/envelope/";
-
         private readonly ISamlMessageXmlSerializer samlMessageXmlSerializer;
         private readonly ISamlSigningService signingService;
         private readonly ISamlSigningCertificateStore signingCertificateStore;
@@ -49,10 +46,6 @@ namespace Cydetra.Saml.Generators
 
         public async Task<GeneratedSoapMessage> CreateArtifactResolveRequest(EntityId issuer, string artifact, Uri destination)
         {
-            if (issuer == null) throw new ArgumentNullException(nameof(issuer));
-            if (string.IsNullOrWhiteSpace(artifact)) throw new ArgumentNullException(nameof(artifact));
-            if (destination == null) throw new ArgumentNullException(nameof(destination));
-
             // A fresh ID each time: the ArtifactResponse must answer this very request.
             var request = new SamlArtifactResolutionRequest
             {
@@ -73,7 +66,7 @@ namespace Cydetra.Saml.Generators
                 await signingCertificateStore.GetSigningCertificate(),
                 signingOptions);
 
-            var soapEnvelope = CreateSoapEnvelope(signedRequest);
+            var soapEnvelope = GeneratedSoapMessage.CreateEnvelope(signedRequest);
             if (samlOptions.LogSamlMessages)
             {
                 logger.LogDebug("Generated SAML ArtifactResolve request:\n" + soapEnvelope);
@@ -84,21 +77,6 @@ namespace Cydetra.Saml.Generators
                 Message = request,
                 SoapEnvelope = soapEnvelope
             };
-        }
-
-        /// <summary>
-        /// Wraps the request in the body of a SOAP 1.1 envelope.
-        /// </summary>
-        private static string CreateSoapEnvelope(XmlElement request)
-        {
-            var soapXml = new XmlDocument { PreserveWhitespace = true };
-            var envelope = soapXml.CreateElement("SOAP-ENV", "Envelope", SoapEnvelopeNamespace);
-            var body = soapXml.CreateElement("SOAP-ENV", "Body", SoapEnvelopeNamespace);
-            soapXml.AppendChild(envelope);
-            envelope.AppendChild(body);
-            body.AppendChild(soapXml.ImportNode(request, true));
-
-            return soapXml.OuterXml;
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using System.Xml;
 using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.Tokens.Saml2;
 using Cydetra.IdentityModel.Metadata;
@@ -20,8 +19,6 @@ namespace Cydetra.Saml.Generators
     /// </summary>
     public class SamlBaseArtifactResponseGenerator : ISamlArtifactResponseGenerator
     {
-        private const string SoapEnvelopeNamespace = "http://schemas.xmlsoap.org/soap/envelope/";
-
         private readonly ISamlSigningService signingService;
         private readonly IDateTimeService dateTimeService;
         private readonly ISamlTimeComparer timeComparer;
@@ -49,8 +46,6 @@ namespace Cydetra.Saml.Generators
             ILogger<ISamlArtifactResponseGenerator> logger,
             ISamlMessageXmlSerializer samlMessageXmlSerializer)
         {
-            if (bindingService == null) throw new ArgumentNullException(nameof(bindingService));
-            if (encryptionService == null) throw new ArgumentNullException(nameof(encryptionService));
             this.signingService = signingService ?? throw new ArgumentNullException(nameof(signingService));
             this.dateTimeService = dateTimeService ?? throw new ArgumentNullException(nameof(dateTimeService));
             this.timeComparer = timeComparer ?? throw new ArgumentNullException(nameof(timeComparer));
@@ -64,13 +59,8 @@ namespace Cydetra.Saml.Generators
 
         public async Task<GeneratedSoapMessage> CreateSoapBindingResponse(ValidatedSamlMessage request, string issuerUri)
         {
-            if (request == null) throw new ArgumentNullException(nameof(request));
-
-            if (!(request.Message is SamlArtifactResolutionRequest resolveRequest))
-            {
-                throw new ArgumentException("ArtifactResponse generator received invalid ArtifactResolve request", nameof(request));
-            }
-
+            // The artifact resolve validator has made the message an ArtifactResolve.
+            var resolveRequest = (SamlArtifactResolutionRequest)request.Message;
             var now = dateTimeService.GetCurrentUtcDateTime().UtcDateTime;
 
             // An artifact resolves once only: it is removed on its first resolution, whatever the
@@ -92,28 +82,15 @@ namespace Cydetra.Saml.Generators
                 IssueInstant = now.ToSamlDateTimeString(),
                 Status = new SamlResponseStatus(resolved
                     ? "urn:oasis:names:tc:SAML:2.0:status:Success"
-                    : "urn:oasis:names:tc:SAML:2.0:status:Requester")
+                    : "urn:oasis:names:tc:SAML:2.0:status:Requester"),
+                SamlMessageType = resolved ? artifactData.MessageType : null,
+                SamlMessageXml = resolved ? artifactData.Message : null
             };
 
-            var responseXml = samlMessageXmlSerializer.Serialize(response);
+            // Signed with the stored message inside, so the signature covers it too.
+            var signedResponse = signingService.Sign(samlMessageXmlSerializer.Serialize(response).DocumentElement, await signingCertificateStore.GetSigningCertificate(), signingOptions);
 
-            if (resolved)
-            {
-                // The stored message keeps its own signature, so it is taken as stored, whitespace
-                // included, and placed after the status as the schema wants.
-                var messageXml = new XmlDocument { PreserveWhitespace = true };
-                messageXml.LoadXml(artifactData.Message);
-                responseXml.DocumentElement.AppendChild(responseXml.ImportNode(messageXml.DocumentElement, true));
-
-                // Set only after serialising, so the message is written into the response once.
-                response.SamlMessageType = artifactData.MessageType;
-                response.SamlMessageXml = artifactData.Message;
-            }
-
-            // Signed after the message is in place, so the signature covers it too.
-            var signedResponse = signingService.Sign(responseXml.DocumentElement, await signingCertificateStore.GetSigningCertificate(), signingOptions);
-
-            var soapEnvelope = CreateSoapEnvelope(signedResponse);
+            var soapEnvelope = GeneratedSoapMessage.CreateEnvelope(signedResponse);
             if (samlOptions.LogSamlMessages)
             {
                 logger.LogDebug("Generated SAML artifact response:\n" + soapEnvelope);
@@ -130,7 +107,7 @@ namespace Cydetra.Saml.Generators
         /// An artifact answers with its message only when it is known, not expired, and was issued
         /// to the entity asking for it: the SAML bindings let only the intended recipient resolve it.
         /// </summary>
-        internal virtual bool IsResolvable(SamlArtifactData artifactData, SamlArtifactResolutionRequest resolveRequest, DateTime now)
+        private bool IsResolvable(SamlArtifactData artifactData, SamlArtifactResolutionRequest resolveRequest, DateTime now)
         {
             if (artifactData == null)
             {
@@ -153,21 +130,6 @@ namespace Cydetra.Saml.Generators
             }
 
             return true;
-        }
-
-        /// <summary>
-        /// Wraps the response in the body of a SOAP 1.1 envelope.
-        /// </summary>
-        private static string CreateSoapEnvelope(XmlElement response)
-        {
-            var soapXml = new XmlDocument { PreserveWhitespace = true };
-            var envelope = soapXml.CreateElement("SOAP-ENV", "Envelope", SoapEnvelopeNamespace);
-            var body = soapXml.CreateElement("SOAP-ENV", "Body", SoapEnvelopeNamespace);
-            soapXml.AppendChild(envelope);
-            envelope.AppendChild(body);
-            body.AppendChild(soapXml.ImportNode(response, true));
-
-            return soapXml.OuterXml;
         }
     }
 }

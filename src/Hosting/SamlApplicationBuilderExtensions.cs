@@ -1,4 +1,3 @@
-using System;
 using Microsoft.Extensions.DependencyInjection;
 using Cydetra.Saml.Hosting;
 using Cydetra.Saml.Validation;
@@ -16,8 +15,6 @@ namespace Microsoft.AspNetCore.Builder
         /// </summary>
         public static IApplicationBuilder UseIdentityServerSamlPlugin(this IApplicationBuilder app)
         {
-            if (app == null) throw new ArgumentNullException(nameof(app));
-
             // Run at startup so a missing store stops the host before the first request; the
             // request handler refuses to work until this has passed.
             var validator = app.ApplicationServices.GetRequiredService<ISamlStartupValidator>();

@@ -23,9 +23,6 @@ namespace Microsoft.Extensions.DependencyInjection
     {
         public static IServiceCollection AddSamlPlugin(this IServiceCollection services, Action<SamlIdpOptions> configure)
         {
-            if (services == null) throw new ArgumentNullException(nameof(services));
-            if (configure == null) throw new ArgumentNullException(nameof(configure));
-
             // One options instance serves every type the classes ask for, so a setting cannot differ
             // between them.
             var options = new SamlIdpOptions();
@@ -76,12 +73,12 @@ namespace Microsoft.Extensions.DependencyInjection
             services.AddSingleton<ISamlEncryptionService, SamlEncryptionService>();
             services.AddSingleton<ISamlNameIdGenerator, SamlNameIdGenerator>();
             services.AddSingleton<ICustomSamlSingleSignOnGenerator, DefaultCustomSamlSingleSignOnGenerator>();
+            services.AddSingleton<ISamlBindingService, SamlBindingService>();
+            services.AddSingleton<ISamlMetadataSerializer, SamlMetadataSerializer>();
+            services.AddSingleton<ISoapRequestService, SoapRequestService>();
 
             // Scoped: these depend, directly or through others, on the host's stores, session, claims
             // and keys, which a host may register per request.
-            services.AddScoped<ISamlBindingService, SamlBindingService>();
-            services.AddScoped<ISamlMetadataSerializer, SamlMetadataSerializer>();
-            services.AddScoped<ISoapRequestService, SoapRequestService>();
             services.AddScoped<ISamlSigningCertificateStore, SamlSigningCertificateStore>();
             services.AddScoped<ISamlArtifactResolutionRequestGenerator, SamlArtifactResolutionRequestGenerator>();
             services.AddScoped<IIdentityProviderMetadataGenerator, IdentityProviderMetadataGenerator>();
@@ -121,9 +118,6 @@ namespace Microsoft.Extensions.DependencyInjection
         /// </summary>
         public static IServiceCollection AddInMemoryServiceProviders(this IServiceCollection services, IEnumerable<Cydetra.Saml.Models.ServiceProvider> serviceProviders)
         {
-            if (services == null) throw new ArgumentNullException(nameof(services));
-            if (serviceProviders == null) throw new ArgumentNullException(nameof(serviceProviders));
-
             services.AddSingleton<IServiceProviderStore>(new InMemoryServiceProviderStore(serviceProviders));
             return services;
         }

@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using System.Xml;
 using Microsoft.IdentityModel.Tokens.Saml2;
@@ -22,8 +21,6 @@ namespace Cydetra.Saml.MessageSerialization
 
         public XmlDocument Serialize(SamlMessage message)
         {
-            if (message == null) throw new ArgumentNullException(nameof(message));
-
             // The single logout request generator leaves the ID unset, yet the schemas require one, a
             // signature references it and the answer's InResponseTo must name it. It is kept on the
             // message so that every serialisation of it (the stored artifact's, the one sent, the
@@ -35,7 +32,7 @@ namespace Cydetra.Saml.MessageSerialization
             {
                 case SamlArtifactResponse artifactResponse:
                     return WriteArtifactResponse(artifactResponse);
-                case SamlResponse response when response.Type == "Response" || response.Type == "LogoutResponse":
+                case SamlResponse response:
                     return WriteResponse(response);
                 case SamlArtifactResolutionRequest resolveRequest:
                     return WriteArtifactResolve(resolveRequest);
@@ -57,9 +54,6 @@ namespace Cydetra.Saml.MessageSerialization
             {
                 var nameId = AppendElement(root, AssertionPrefix, "NameID", AssertionNamespace, request.NameId.Value);
                 SetAttribute(nameId, "Format", request.NameId.Format?.OriginalString);
-                SetAttribute(nameId, "NameQualifier", request.NameId.NameQualifier);
-                SetAttribute(nameId, "SPNameQualifier", request.NameId.SPNameQualifier);
-                SetAttribute(nameId, "SPProvidedID", request.NameId.SPProvidedId);
             }
 
             return document;
@@ -107,8 +101,7 @@ namespace Cydetra.Saml.MessageSerialization
             SetAttribute(root, "InResponseTo", response.InResponseTo?.Value);
             AppendStatus(root, response.Status);
 
-            // The artifact response generator inserts the stored message itself after serialising;
-            // a response built with its message already set carries it after the Status.
+            // The message stored under the artifact, as stored, so it keeps its own signature.
             if (response.SamlMessageXml != null)
             {
                 var carried = new XmlDocument { PreserveWhitespace = true, XmlResolver = null };

@@ -21,14 +21,6 @@ public class SamlArtifactService : ISamlArtifactService
     /// <inheritdoc />
     public string CreateArtifact(string issuerEntityId, int endpointIndex)
     {
-        if (issuerEntityId == null) throw new ArgumentNullException(nameof(issuerEntityId));
-
-        // The index is a 2-byte field of the artifact.
-        if (endpointIndex < 0 || endpointIndex > ushort.MaxValue)
-        {
-            throw new ArgumentOutOfRangeException(nameof(endpointIndex), endpointIndex, "An artifact's endpoint index must fit in two bytes");
-        }
-
         var artifact = new byte[ArtifactLength];
         BinaryPrimitives.WriteUInt16BigEndian(artifact.AsSpan(0, 2), TypeCode);
         BinaryPrimitives.WriteUInt16BigEndian(artifact.AsSpan(2, 2), (ushort)endpointIndex);
@@ -43,36 +35,19 @@ public class SamlArtifactService : ISamlArtifactService
     /// <inheritdoc />
     public byte[] CreateSourceId(string entityId)
     {
-        if (entityId == null) throw new ArgumentNullException(nameof(entityId));
-
         // SAML bindings 3.6.4: the SourceID is the SHA-1 hash of the issuer's entity id.
         return SHA1.HashData(Encoding.UTF8.GetBytes(entityId));
     }
 
-    /// <inheritdoc />
+    /// <summary>
+    /// An artifact that is not base64, or not a type 0x0004 artifact, is a <see cref="FormatException"/>.
+    /// </summary>
     public ISamlArtifact ParseArtifact(string artifact)
     {
-        if (artifact == null) throw new ArgumentNullException(nameof(artifact));
-
-        byte[] bytes;
-        try
+        var bytes = Convert.FromBase64String(artifact);
+        if (bytes.Length != ArtifactLength || BinaryPrimitives.ReadUInt16BigEndian(bytes) != TypeCode)
         {
-            bytes = Convert.FromBase64String(artifact);
-        }
-        catch (FormatException ex)
-        {
-            throw new ArgumentException("The artifact is not base64 encoded", nameof(artifact), ex);
-        }
-
-        if (bytes.Length != ArtifactLength)
-        {
-            throw new ArgumentException($"The artifact is {bytes.Length} bytes long; a type 0x0004 artifact is {ArtifactLength}", nameof(artifact));
-        }
-
-        var typeCode = BinaryPrimitives.ReadUInt16BigEndian(bytes.AsSpan(0, 2));
-        if (typeCode != TypeCode)
-        {
-            throw new ArgumentException($"Unsupported artifact type code 0x{typeCode:X4}", nameof(artifact));
+            throw new FormatException($"Not a type 0x0004 artifact of {ArtifactLength} bytes");
         }
 
         var endpointIndex = BinaryPrimitives.ReadUInt16BigEndian(bytes.AsSpan(2, 2));

@@ -19,18 +19,14 @@ namespace Cydetra.Saml.Services;
 public class SamlBindingService : ISamlBindingService
 {
     private readonly ISamlSigningService signingService;
-    private readonly SigningOptions signingOptions;
 
-    public SamlBindingService(ISamlSigningService signingService, SigningOptions signingOptions)
+    public SamlBindingService(ISamlSigningService signingService)
     {
         this.signingService = signingService ?? throw new ArgumentNullException(nameof(signingService));
-        this.signingOptions = signingOptions ?? throw new ArgumentNullException(nameof(signingOptions));
     }
 
     public Task<string> CreateRedirectBindingQueryString(RedirectBindingRequest request)
     {
-        if (request == null) throw new ArgumentNullException(nameof(request));
-
         var query = new StringBuilder(request.MessageParameter).Append('=');
         if (request is SamlArtifactRedirectBindingRequest artifactRequest)
         {
@@ -49,14 +45,19 @@ public class SamlBindingService : ISamlBindingService
         // An artifact is not signed: the receiver resolves the message over the back channel.
         if (request.SigningCertificate != null && request is not SamlArtifactRedirectBindingRequest)
         {
-            var signatureAlgorithm = request.SignatureAlgorithm ?? (request.SigningOptions ?? this.signingOptions).SignatureAlgorithm;
-            query.Append("&SigAlg=").Append(Uri.EscapeDataString(signatureAlgorithm));
+            // The plug-in signs with RSA-SHA256 only; another algorithm would be announced but not used.
+            if (request.SignatureAlgorithm != SignedXml.XmlDsigRSASHA256Url)
+            {
+                throw new SamlNotSupportedException($"Unsupported signature algorithm '{request.SignatureAlgorithm}'");
+            }
+
+            query.Append("&SigAlg=").Append(Uri.EscapeDataString(request.SignatureAlgorithm));
 
             // The signature covers the query string built so far, exactly as it is sent
             // (SAML bindings 3.4.4.1).
             using var signingKey = request.SigningCertificate.GetRSAPrivateKey()
                 ?? throw new SigningKeyException("The signing certificate has no RSA private key");
-            var signature = signingKey.SignData(Encoding.UTF8.GetBytes(query.ToString()), GetHashAlgorithm(signatureAlgorithm), RSASignaturePadding.Pkcs1);
+            var signature = signingKey.SignData(Encoding.UTF8.GetBytes(query.ToString()), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             query.Append("&Signature=").Append(Uri.EscapeDataString(Convert.ToBase64String(signature)));
         }
 
@@ -65,8 +66,6 @@ public class SamlBindingService : ISamlBindingService
 
     public Task<string> CreatePostBindingHtml(PostBindingRequest request)
     {
-        if (request == null) throw new ArgumentNullException(nameof(request));
-
         string value;
         if (request is SamlArtifactPostBindingRequest artifactRequest)
         {
@@ -76,11 +75,10 @@ public class SamlBindingService : ISamlBindingService
         {
             if (request.SigningCertificate != null)
             {
-                var options = request.SigningOptions ?? this.signingOptions;
                 this.signingService.Sign(request.Message.DocumentElement, request.SigningCertificate, new SigningOptions
                 {
-                    SignatureAlgorithm = request.SignatureAlgorithm ?? options.SignatureAlgorithm,
-                    DigestAlgorithm = options.DigestAlgorithm
+                    SignatureAlgorithm = request.SignatureAlgorithm,
+                    DigestAlgorithm = request.SigningOptions.DigestAlgorithm
                 });
             }
 
@@ -120,18 +118,5 @@ public class SamlBindingService : ISamlBindingService
         }
 
         return Convert.ToBase64String(output.ToArray());
-    }
-
-    private static HashAlgorithmName GetHashAlgorithm(string signatureAlgorithm)
-    {
-        switch (signatureAlgorithm)
-        {
-            case SignedXml.XmlDsigRSASHA256Url:
-                return HashAlgorithmName.SHA256;
-            case SignedXml.XmlDsigRSASHA1Url:
-                return HashAlgorithmName.SHA1;
-            default:
-                throw new SamlNotSupportedException($"Unsupported signature algorithm '{signatureAlgorithm}'");
-        }
     }
 }

@@ -26,8 +26,6 @@ public class SamlEndpointService : ISamlEndpointService
     /// </summary>
     public Service GetAcsEndpoint(ICollection<Service> services, Uri assertionConsumerServiceUrl, string protocolBinding, int? index = null)
     {
-        if (services == null) throw new ArgumentNullException(nameof(services));
-
         // SAML core 3.4.1: AssertionConsumerServiceURL and AssertionConsumerServiceIndex are
         // mutually exclusive.
         if (assertionConsumerServiceUrl != null && index.HasValue)
@@ -66,16 +64,12 @@ public class SamlEndpointService : ISamlEndpointService
     /// <inheritdoc />
     public Service GetSloEndpoint(ICollection<Service> services)
     {
-        if (services == null) throw new ArgumentNullException(nameof(services));
-
         return services.FirstOrDefault(x => SupportedBindings.Contains(x.Binding));
     }
 
     /// <inheritdoc />
     public Service GetArsEndpoint(ICollection<Service> services, int index)
     {
-        if (services == null) throw new ArgumentNullException(nameof(services));
-
         return services.FirstOrDefault(x => x.Index == index);
     }
 

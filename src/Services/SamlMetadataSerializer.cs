@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Xml;
 using Microsoft.IdentityModel.Xml;
 using Cydetra.IdentityModel.Metadata;
-using Cydetra.Saml.Exceptions;
 using Cydetra.Saml.Models;
 using KeyDescriptor = Cydetra.IdentityModel.Metadata.KeyDescriptor;
 
@@ -22,8 +21,6 @@ namespace Cydetra.Saml.Services
 
         public Task<string> Serialize(SamlEntityDescriptor descriptor)
         {
-            if (descriptor == null) throw new ArgumentNullException(nameof(descriptor));
-
             var document = new XmlDocument { XmlResolver = null };
             var entityDescriptor = document.CreateElement(MetadataPrefix, "EntityDescriptor", MetadataNamespace);
             // The signature namespace is declared once here, for the KeyInfo of every key.
@@ -31,14 +28,10 @@ namespace Cydetra.Saml.Services
             entityDescriptor.SetAttribute("entityID", descriptor.EntityId.Id);
             document.AppendChild(entityDescriptor);
 
-            foreach (var role in descriptor.RoleDescriptors)
+            // An identity provider describes only its IdP role.
+            foreach (IdentityProviderSingleSignOnDescriptor role in descriptor.RoleDescriptors)
             {
-                if (!(role is IdentityProviderSingleSignOnDescriptor idpDescriptor))
-                {
-                    throw new SamlNotSupportedException($"Cannot write a role descriptor of type {role.GetType().Name}");
-                }
-
-                WriteIdpDescriptor(entityDescriptor, idpDescriptor);
+                WriteIdpDescriptor(entityDescriptor, role);
             }
 
             return Task.FromResult(document.OuterXml);

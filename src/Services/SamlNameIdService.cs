@@ -1,4 +1,3 @@
-using System;
 using System.Security.Claims;
 using System.Threading.Tasks;
 using Microsoft.IdentityModel.Tokens.Saml2;
@@ -14,8 +13,6 @@ public class SamlNameIdService : ISamlNameIdService
     /// </summary>
     public Task<Saml2NameIdentifier> GetCurrentUser(ClaimsPrincipal subject, string claimType)
     {
-        if (claimType == null) throw new ArgumentNullException(nameof(claimType));
-
         var value = subject?.FindFirst(claimType)?.Value;
 
         // Callers treat null as "no user", so an empty claim is reported the same way.

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using Microsoft.Extensions.Primitives;
@@ -11,8 +10,6 @@ public class SamlNameValueCollectionConverter : ISamlNameValueCollectionConverte
     /// <inheritdoc />
     public NameValueCollection Convert(IEnumerable<KeyValuePair<string, StringValues>> collection)
     {
-        if (collection == null) throw new ArgumentNullException(nameof(collection));
-
         var result = new NameValueCollection();
         foreach (var pair in collection)
         {

@@ -4,17 +4,15 @@ using Microsoft.IdentityModel.Tokens;
 namespace Cydetra.Saml.Services;
 
 /// <summary>
-/// A key with the XML signature algorithm it signs with.
+/// A key published for validation.
 /// </summary>
 public class SamlSecurityKey
 {
+    /// <param name="signingAlgorithm">The XML signature algorithm the key service pairs with the key; nothing reads it.</param>
     public SamlSecurityKey(SecurityKey key, string signingAlgorithm)
     {
         this.Key = key ?? throw new ArgumentNullException(nameof(key));
-        this.SigningAlgorithm = signingAlgorithm ?? throw new ArgumentNullException(nameof(signingAlgorithm));
     }
 
     public SecurityKey Key { get; }
-
-    public string SigningAlgorithm { get; }
 }

@@ -18,10 +18,6 @@ namespace Cydetra.Saml.Services
     {
         public bool IsValidRedirectBindingSignature(string rawUrl, string messageParameter, IEnumerable<X509Certificate2> certificates)
         {
-            if (rawUrl == null) throw new ArgumentNullException(nameof(rawUrl));
-            if (messageParameter == null) throw new ArgumentNullException(nameof(messageParameter));
-            if (certificates == null) throw new ArgumentNullException(nameof(certificates));
-
             var parameters = ParseRawQuery(rawUrl);
             if (!parameters.TryGetValue(messageParameter, out var message)
                 || !parameters.TryGetValue("SigAlg", out var sigAlg)
@@ -71,9 +67,6 @@ namespace Cydetra.Saml.Services
 
         public bool IsValidXmlSignature(XmlElement signedElement, IEnumerable<X509Certificate2> certificates)
         {
-            if (signedElement == null) throw new ArgumentNullException(nameof(signedElement));
-            if (certificates == null) throw new ArgumentNullException(nameof(certificates));
-
             var id = signedElement.GetAttribute("ID");
             if (string.IsNullOrEmpty(id))
             {
@@ -123,19 +116,8 @@ namespace Cydetra.Saml.Services
         {
             var parameters = new Dictionary<string, string>(StringComparer.Ordinal);
 
-            var queryStart = rawUrl.IndexOf('?');
-            if (queryStart < 0)
-            {
-                return parameters;
-            }
-
-            var query = rawUrl.Substring(queryStart + 1);
-            var fragmentStart = query.IndexOf('#');
-            if (fragmentStart >= 0)
-            {
-                query = query.Substring(0, fragmentStart);
-            }
-
+            // The URL is the request's own, so it has no fragment.
+            var query = rawUrl.Substring(rawUrl.IndexOf('?') + 1);
             foreach (var pair in query.Split('&', StringSplitOptions.RemoveEmptyEntries))
             {
                 var separator = pair.IndexOf('=');

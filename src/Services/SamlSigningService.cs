@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
@@ -17,10 +16,6 @@ public class SamlSigningService : ISamlSigningService
 
     public XmlElement Sign(XmlElement element, X509Certificate2 certificate, SigningOptions options)
     {
-        if (element == null) throw new ArgumentNullException(nameof(element));
-        if (certificate == null) throw new ArgumentNullException(nameof(certificate));
-        if (options == null) throw new ArgumentNullException(nameof(options));
-
         using var signingKey = certificate.GetRSAPrivateKey()
             ?? throw new SigningKeyException("The signing certificate has no RSA private key");
 

@@ -29,16 +29,12 @@ namespace Cydetra.Saml.Services
         /// </summary>
         public async Task<string> SendRequest(GeneratedSoapMessage request, HttpClient client)
         {
-            if (request == null) throw new ArgumentNullException(nameof(request));
-            if (client == null) throw new ArgumentNullException(nameof(client));
-
-            var destination = request.Message?.Destination
-                              ?? throw new ArgumentException("The SOAP message has no destination", nameof(request));
+            var destination = request.Message.Destination;
 
             using var httpRequest = new HttpRequestMessage(HttpMethod.Post, destination)
             {
                 // SOAP 1.1 is sent as text/xml.
-                Content = new StringContent(request.SoapEnvelope ?? string.Empty, Encoding.UTF8, "text/xml")
+                Content = new StringContent(request.SoapEnvelope, Encoding.UTF8, "text/xml")
             };
             httpRequest.Headers.TryAddWithoutValidation("SOAPAction", SoapAction);
 

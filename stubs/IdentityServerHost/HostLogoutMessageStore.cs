@@ -26,11 +26,6 @@ namespace IdentityServerHost
         /// </summary>
         public async Task<SamlLogoutMessageStoreResult> Store(SamlClient client, ClaimsPrincipal user)
         {
-            if (user == null)
-            {
-                return SamlLogoutMessageStoreResult.Error("no_user", "There is no signed-in user to log out");
-            }
-
             // The session's service providers are read now, while the session still exists.
             var message = new SamlLogoutMessage
             {

@@ -65,7 +65,7 @@ app.MapPost("/account/login", async (HttpContext context, HostUsers users) =>
     var identity = new ClaimsIdentity(HostUsers.GetClaims(user), CookieAuthenticationDefaults.AuthenticationScheme, "name", "role");
     await context.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, new ClaimsPrincipal(identity));
     // Only a local return URL is followed, so the form cannot send the user to another site.
-    return Results.Redirect(IsLocalUrl(returnUrl) ? returnUrl : "/");
+    return Results.LocalRedirect(string.IsNullOrEmpty(returnUrl) ? "/" : returnUrl);
 });
 
 app.MapGet("/account/logout", async (HttpContext context, SamlIdpOptions options,
@@ -131,7 +131,3 @@ static IResult Page(string title, string body) => Results.Content(
     "text/html; charset=utf-8");
 
 static string Enc(string value) => WebUtility.HtmlEncode(value ?? "");
-
-// "/" or "/path", but not "//host" or "/\host", which browsers read as another site.
-static bool IsLocalUrl(string url) =>
-    !string.IsNullOrEmpty(url) && url[0] == '/' && (url.Length == 1 || (url[1] != '/' && url[1] != '\\'));

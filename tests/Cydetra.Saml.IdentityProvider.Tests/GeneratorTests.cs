@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using System.Xml;
@@ -9,7 +8,7 @@ using Microsoft.IdentityModel.Tokens.Saml2;
 using Cydetra.IdentityModel.Metadata;
 using Cydetra.Saml.Configuration;
 using Cydetra.Saml.Generators;
-using Cydetra.Saml.MessageSerialization.Interfaces;
+using Cydetra.Saml.MessageSerialization;
 using Cydetra.Saml.Models;
 using Cydetra.Saml.Services;
 using Cydetra.Saml.Stores;
@@ -52,12 +51,13 @@ public class GeneratorTests
 
     private static SamlBaseArtifactResponseGenerator CreateGenerator(Fakes fakes, ISamlArtifactStore store)
     {
+        // The binding and encryption services are not used.
         return new SamlBaseArtifactResponseGenerator(
-            fakes, fakes, fakes, fakes, fakes, fakes, store,
+            null, fakes, null, fakes, fakes, fakes, store,
             new SamlOptions { TimeComparisonTolerance = 30 },
             new SigningOptions(),
             NullLogger<ISamlArtifactResponseGenerator>.Instance,
-            fakes);
+            new SamlMessageXmlSerializer());
     }
 
     private static SamlArtifactData Data(string entityId, DateTime expiration) => new SamlArtifactData
@@ -86,24 +86,17 @@ public class GeneratorTests
         response["Status", ProtocolNs]["StatusCode", ProtocolNs].GetAttribute("Value");
 
     /// <summary>
-    /// Stand-ins for the services the generator calls; the real ones come with their own issue.
+    /// Stand-ins for the clock, the tolerance and the signing key; the signer records what it signs.
     /// </summary>
-    private sealed class Fakes : ISamlBindingService, ISamlSigningService, ISamlEncryptionService, IDateTimeService,
-        ISamlTimeComparer, ISamlSigningCertificateStore, ISamlMessageXmlSerializer
+    private sealed class Fakes : ISamlSigningService, IDateTimeService, ISamlTimeComparer, ISamlSigningCertificateStore
     {
         public string SignedXml { get; private set; }
-
-        public Task<string> CreateRedirectBindingQueryString(RedirectBindingRequest request) => Task.FromResult<string>(null);
-
-        public Task<string> CreatePostBindingHtml(PostBindingRequest request) => Task.FromResult<string>(null);
 
         public XmlElement Sign(XmlElement element, X509Certificate2 certificate, SigningOptions options)
         {
             SignedXml = element.OuterXml;
             return element;
         }
-
-        public Task<XmlElement> CreateEncryptedXml(XmlElement xmlElement, AsymmetricAlgorithm publicKey) => Task.FromResult(xmlElement);
 
         public DateTimeOffset GetCurrentUtcDateTime() => new DateTimeOffset(Now);
 
@@ -114,21 +107,5 @@ public class GeneratorTests
         public Task<X509Certificate2> GetSigningCertificate() => Task.FromResult<X509Certificate2>(null);
 
         public Task<IEnumerable<SamlSecurityKey>> GetValidationKeys() => Task.FromResult<IEnumerable<SamlSecurityKey>>(null);
-
-        public XmlDocument Serialize(SamlMessage message)
-        {
-            var response = (SamlArtifactResponse)message;
-            var document = new XmlDocument();
-            var root = document.CreateElement("saml2p", "ArtifactResponse", ProtocolNs);
-            root.SetAttribute("ID", response.Id.Value);
-            root.SetAttribute("InResponseTo", response.InResponseTo.Value);
-            var status = document.CreateElement("saml2p", "Status", ProtocolNs);
-            var statusCode = document.CreateElement("saml2p", "StatusCode", ProtocolNs);
-            statusCode.SetAttribute("Value", response.Status.StatusCode);
-            status.AppendChild(statusCode);
-            root.AppendChild(status);
-            document.AppendChild(root);
-            return document;
-        }
     }
 }

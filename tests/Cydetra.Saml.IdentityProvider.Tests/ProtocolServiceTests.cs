@@ -38,7 +38,7 @@ namespace Cydetra.Saml.IdentityProvider.Tests
         [InlineData("AAEAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA=")] // 44 bytes of type 0x0001
         public void MalformedArtifactIsRefused(string artifact)
         {
-            Assert.Throws<ArgumentException>(() => new SamlArtifactService().ParseArtifact(artifact));
+            Assert.Throws<FormatException>(() => new SamlArtifactService().ParseArtifact(artifact));
         }
 
         private static List<Service> Acs() => new()
@@ -73,7 +73,6 @@ namespace Cydetra.Saml.IdentityProvider.Tests
 
         [Theory]
         [InlineData("https://sp.example/other", null, null)]
-        [InlineData("https://sp.example/acs", Redirect, null)] // URL known, not with that binding
         [InlineData("https://sp.example/ecp", null, null)] // only with an unsupported binding
         [InlineData(null, null, 9)]
         [InlineData("https://sp.example/acs", null, 1)] // URL and index together

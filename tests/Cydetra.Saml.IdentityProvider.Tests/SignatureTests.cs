@@ -34,7 +34,7 @@ public class SignatureTests
     [Fact]
     public async Task Signed_redirect_query_verifies_only_as_sent_and_with_the_signers_certificate()
     {
-        var query = await new SamlBindingService(new SamlSigningService(), new SigningOptions()).CreateRedirectBindingQueryString(new RedirectBindingRequest
+        var query = await new SamlBindingService(new SamlSigningService()).CreateRedirectBindingQueryString(new RedirectBindingRequest
         {
             Message = Load(LogoutRequestXml),
             MessageParameter = "SAMLRequest",
@@ -88,12 +88,14 @@ public class SignatureTests
     [Fact]
     public async Task Post_binding_signs_the_message_and_posts_it_with_the_auto_post_script()
     {
-        var html = await new SamlBindingService(new SamlSigningService(), new SigningOptions()).CreatePostBindingHtml(new PostBindingRequest
+        var html = await new SamlBindingService(new SamlSigningService()).CreatePostBindingHtml(new PostBindingRequest
         {
             Message = Load(LogoutRequestXml),
             MessageParameter = "SAMLRequest",
             RelayState = "a&b",
             SigningCertificate = Signer,
+            SignatureAlgorithm = SignedXml.XmlDsigRSASHA256Url,
+            SigningOptions = new SigningOptions(),
             Destination = "https://sp.example/slo?x=1&y=2"
         });
 

@@ -19,8 +19,6 @@ internal class MetadataResult : ISamlEndpointResult
 
     public async Task Execute(HttpContext context)
     {
-        if (context == null) throw new ArgumentNullException(nameof(context));
-
         context.Response.StatusCode = StatusCodes.Status200OK;
         // The media type registered for SAML metadata.
         context.Response.ContentType = "application/samlmetadata+xml";

@@ -26,8 +26,6 @@ internal class SamlBackChannelResult : ISamlEndpointResult
 
     public async Task Execute(HttpContext context)
     {
-        if (context == null) throw new ArgumentNullException(nameof(context));
-
         context.Response.StatusCode = (int)statusCode;
 
         var response = message;

@@ -33,9 +33,7 @@ internal class SamlEndSessionCallbackResult : ISamlEndpointResult
 
     public async Task Execute(HttpContext context)
     {
-        if (context == null) throw new ArgumentNullException(nameof(context));
-
-        var cspOptions = context.RequestServices?.GetService<SamlCspOptions>() ?? new SamlCspOptions();
+        var cspOptions = context.RequestServices.GetRequiredService<SamlCspOptions>();
 
         // A new nonce for every page, so a script injected into one page cannot be reused.
         var nonce = Base64UrlTextEncoder.Encode(SamlCryptoRandom.CreateRandomBytes(16));

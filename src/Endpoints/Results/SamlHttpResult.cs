@@ -17,7 +17,6 @@ internal class SamlHttpResult : ISamlEndpointResult
     private readonly GeneratedMessage message;
     private readonly string destination;
 
-    /// <param name="message">The message to send.</param>
     /// <param name="destination">Where a message that is not an error is sent; may be null for an error.</param>
     public SamlHttpResult(GeneratedMessage message, string destination)
     {
@@ -27,8 +26,6 @@ internal class SamlHttpResult : ISamlEndpointResult
 
     public async Task Execute(HttpContext context)
     {
-        if (context == null) throw new ArgumentNullException(nameof(context));
-
         if (message.IsError)
         {
             // The host keeps the error and says which of its pages shows it; the trace identifier

@@ -18,8 +18,6 @@ internal class SamlRedirectResult : ISamlEndpointResult
 
     public Task Execute(HttpContext context)
     {
-        if (context == null) throw new ArgumentNullException(nameof(context));
-
         context.Response.Redirect(url);
         return Task.CompletedTask;
     }

@@ -24,8 +24,6 @@ internal class SamlSingleLogoutResult : ISamlEndpointResult
 
     public Task Execute(HttpContext context)
     {
-        if (context == null) throw new ArgumentNullException(nameof(context));
-
         var options = context.RequestServices.GetRequiredService<SamlIdpOptions>();
         var url = options.UserInteraction.LogoutUrl
             .AddQueryString(options.UserInteraction.LogoutIdParameter, logoutId)

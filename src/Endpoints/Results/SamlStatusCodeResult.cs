@@ -1,4 +1,3 @@
-using System;
 using System.Net;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
@@ -10,7 +9,7 @@ namespace Cydetra.Saml.Endpoints.Results;
 /// </summary>
 internal class SamlStatusCodeResult : ISamlEndpointResult
 {
-    public int StatusCode { get; }
+    private readonly int statusCode;
 
     public SamlStatusCodeResult(HttpStatusCode statusCode)
         : this((int)statusCode)
@@ -19,14 +18,12 @@ internal class SamlStatusCodeResult : ISamlEndpointResult
 
     public SamlStatusCodeResult(int statusCode)
     {
-        this.StatusCode = statusCode;
+        this.statusCode = statusCode;
     }
 
     public Task Execute(HttpContext context)
     {
-        if (context == null) throw new ArgumentNullException(nameof(context));
-
-        context.Response.StatusCode = StatusCode;
+        context.Response.StatusCode = statusCode;
         return Task.CompletedTask;
     }
 }

@@ -9,7 +9,8 @@ namespace Cydetra.Saml.MessageSerialization.Interfaces;
 public interface ISamlMessageXmlSerializer
 {
     /// <summary>
-    /// Serialises the message (and a response's assertion) into a new document, unsigned.
+    /// Serialises the message (and a response's assertion) into a new document, unsigned; a message
+    /// without an ID is given one first.
     /// </summary>
     XmlDocument Serialize(SamlMessage message);
 }
