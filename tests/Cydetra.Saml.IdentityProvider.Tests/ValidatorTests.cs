@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Xml;
 using Microsoft.IdentityModel.Tokens.Saml2;
+using Cydetra.Saml.Configuration;
 using Cydetra.Saml.Models;
 using Cydetra.Saml.Services;
 using Cydetra.Saml.Validation;
@@ -128,7 +129,7 @@ namespace Cydetra.Saml.IdentityProvider.Tests
         [InlineData(-10)] // issued in the future
         public async Task IssueInstant_OutsideTheTrustWindow_IsAnError(double issuedMinutesAgo)
         {
-            var validator = new IssueInstantValidator(new TimeComparer(), 0, TimeSpan.FromMinutes(6),
+            var validator = new IssueInstantValidator(new SamlTimeComparer(), 0, TimeSpan.FromMinutes(6),
                 new CoreParameterValidator(Posted(LogoutRequest(issuedMinutesAgo: issuedMinutesAgo))));
 
             Assert.True((await validator.Validate()).IsError);
@@ -137,7 +138,7 @@ namespace Cydetra.Saml.IdentityProvider.Tests
         [Fact]
         public async Task LogoutRequest_PastNotOnOrAfter_IsAnError()
         {
-            var validator = new SamlLogoutRequestValidator(new TimeComparer(), 0, false,
+            var validator = new SamlLogoutRequestValidator(new SamlTimeComparer(), 0, false,
                 new CoreParameterValidator(Posted(LogoutRequest($"ID=\"_lo1\" NotOnOrAfter=\"{Time(-1)}\""))));
 
             var result = await validator.Validate();
@@ -187,6 +188,19 @@ namespace Cydetra.Saml.IdentityProvider.Tests
             Assert.Equal(isError, result.IsError);
         }
 
+        [Theory]
+        [InlineData("https://idp.example/saml/slo", false)]
+        [InlineData("https://idp.example/saml/sso", true)]
+        public async Task Destination_NotThisEndpoint_IsAnError(string destination, bool isError)
+        {
+            var message = WithServiceProvider(LogoutRequest($"ID=\"_lo1\" Destination=\"{destination}\""));
+            message.RootUrl = "https://idp.example";
+
+            var result = await new SamlIdpDestinationValidator(new SamlIdpOptions(), new Fixed(message)).Validate();
+
+            Assert.Equal(isError, result.IsError);
+        }
+
         [Fact]
         public async Task Soap_BodyWithoutArtifactMessage_IsAnError()
         {
@@ -227,13 +241,6 @@ namespace Cydetra.Saml.IdentityProvider.Tests
             public Fixed(ValidatedSamlMessage message) => this.message = message;
 
             public Task<SamlValidationResult> Validate() => Task.FromResult(new SamlValidationResult(this.message));
-        }
-
-        private sealed class TimeComparer : ISamlTimeComparer
-        {
-            public bool IsBefore(DateTime time, DateTime comparedTo, int toleranceInSeconds) => time < comparedTo.AddSeconds(-toleranceInSeconds);
-
-            public bool IsAfter(DateTime time, DateTime comparedTo, int toleranceInSeconds) => time > comparedTo.AddSeconds(toleranceInSeconds);
         }
 
         /// <summary>
