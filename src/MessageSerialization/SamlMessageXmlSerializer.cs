@@ -104,8 +104,7 @@ namespace Cydetra.Saml.MessageSerialization
             // The message stored under the artifact, as stored, so it keeps its own signature.
             if (response.SamlMessageXml != null)
             {
-                var carried = new XmlDocument { PreserveWhitespace = true, XmlResolver = null };
-                carried.LoadXml(response.SamlMessageXml);
+                var carried = SamlMessage.LoadXml(response.SamlMessageXml);
                 root.AppendChild(document.ImportNode(carried.DocumentElement, true));
             }
 

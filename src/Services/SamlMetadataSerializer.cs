@@ -77,9 +77,9 @@ namespace Cydetra.Saml.Services
             var element = AppendElement(parent, "KeyDescriptor");
 
             // Without a use the key serves both signing and encryption, as the schema says.
-            if (key.Use != KeyType.Unspecified)
+            if (key.Use == KeyType.Signing)
             {
-                element.SetAttribute("use", key.Use == KeyType.Signing ? "signing" : "encryption");
+                element.SetAttribute("use", "signing");
             }
 
             // The XML signature serializer writes the KeyInfo as it was built from the key: an

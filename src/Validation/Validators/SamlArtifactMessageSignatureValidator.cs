@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Threading.Tasks;
 using Cydetra.Saml.Models;
 using Cydetra.Saml.Services;
@@ -33,27 +32,12 @@ namespace Cydetra.Saml.Validation.Validators
 
             var validatedMessage = previousResult.ValidatedMessage;
 
-            var error = InvalidMessageError(validatedMessage.Message);
-            var certificates = validatedMessage.ServiceProvider.SigningCertificates;
-
             // The signed element is the artifact message itself, not the message an
             // ArtifactResponse carries: that one is checked when it is validated in turn.
             var messageElement = SamlMessage.LoadXml(validatedMessage.DecodedRawSamlMessage).DocumentElement;
 
-            if (!HasEnvelopedSignature(messageElement))
-            {
-                return this.requireSignature
-                    ? Invalid(validatedMessage, error, "Missing signature", "A signed message is required")
-                    : new SamlValidationResult(validatedMessage);
-            }
-
-            if (!this.signatureValidationService.IsValidXmlSignature(messageElement, certificates))
-            {
-                return Invalid(validatedMessage, error, "Invalid signature",
-                    $"Checked against {certificates.Count()} signing certificate(s) of service provider '{validatedMessage.ServiceProvider.EntityId}'");
-            }
-
-            return new SamlValidationResult(validatedMessage);
+            return SignatureResult(validatedMessage, this.requireSignature, HasEnvelopedSignature(messageElement),
+                () => this.signatureValidationService.IsValidXmlSignature(messageElement, validatedMessage.ServiceProvider.SigningCertificates));
         }
     }
 }

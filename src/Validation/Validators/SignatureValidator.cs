@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Threading.Tasks;
 using Cydetra.Saml.Models;
 using Cydetra.Saml.Services;
@@ -35,42 +34,22 @@ namespace Cydetra.Saml.Validation.Validators
 
             var validatedMessage = previousResult.ValidatedMessage;
 
-            var error = InvalidMessageError(validatedMessage.Message);
             var certificates = validatedMessage.ServiceProvider.SigningCertificates;
 
-            bool isSigned;
-            bool isValid;
             if (validatedMessage.BindingType == RedirectBinding)
             {
                 // The redirect binding signs the query string; a signature inside the deflated
                 // XML is not part of it.
-                isSigned = !string.IsNullOrWhiteSpace(validatedMessage.Signature);
                 var messageParameter = validatedMessage.Message is SamlResponse ? "SAMLResponse" : "SAMLRequest";
-                isValid = isSigned && this.signatureValidationService.IsValidRedirectBindingSignature(validatedMessage.RawUrl, messageParameter, certificates);
-            }
-            else
-            {
-                // POST and artifact: the enveloped signature of the message element, which for the
-                // artifact binding is the message inside the ArtifactResponse.
-                var messageElement = GetSamlMessageElement(validatedMessage.DecodedRawSamlMessage);
-                isSigned = HasEnvelopedSignature(messageElement);
-                isValid = isSigned && this.signatureValidationService.IsValidXmlSignature(messageElement, certificates);
+                return SignatureResult(validatedMessage, this.requireSignature, !string.IsNullOrWhiteSpace(validatedMessage.Signature),
+                    () => this.signatureValidationService.IsValidRedirectBindingSignature(validatedMessage.RawUrl, messageParameter, certificates));
             }
 
-            if (!isSigned)
-            {
-                return this.requireSignature
-                    ? Invalid(validatedMessage, error, "Missing signature", "A signed message is required")
-                    : new SamlValidationResult(validatedMessage);
-            }
-
-            if (!isValid)
-            {
-                return Invalid(validatedMessage, error, "Invalid signature",
-                    $"Checked against {certificates.Count()} signing certificate(s) of service provider '{validatedMessage.ServiceProvider.EntityId}'");
-            }
-
-            return new SamlValidationResult(validatedMessage);
+            // POST and artifact: the enveloped signature of the message element, which for the
+            // artifact binding is the message inside the ArtifactResponse.
+            var messageElement = GetSamlMessageElement(validatedMessage.DecodedRawSamlMessage);
+            return SignatureResult(validatedMessage, this.requireSignature, HasEnvelopedSignature(messageElement),
+                () => this.signatureValidationService.IsValidXmlSignature(messageElement, certificates));
         }
     }
 }

@@ -55,6 +55,29 @@ namespace Cydetra.Saml.Validation.Validators
         }
 
         /// <summary>
+        /// The outcome of a signature step: a missing signature fails only when one is required, and
+        /// one that is present is checked against the service provider's certificates.
+        /// </summary>
+        protected SamlValidationResult SignatureResult(ValidatedSamlMessage message, bool requireSignature, bool isSigned, Func<bool> isValid)
+        {
+            var error = InvalidMessageError(message.Message);
+            if (!isSigned)
+            {
+                return requireSignature
+                    ? Invalid(message, error, "Missing signature", "A signed message is required")
+                    : new SamlValidationResult(message);
+            }
+
+            if (!isValid())
+            {
+                return Invalid(message, error, "Invalid signature",
+                    $"Checked against {message.ServiceProvider.SigningCertificates.Count()} signing certificate(s) of service provider '{message.ServiceProvider.EntityId}'");
+            }
+
+            return new SamlValidationResult(message);
+        }
+
+        /// <summary>
         /// Reads a SAML time (xs:dateTime, UTC in SAML) as a UTC DateTime.
         /// </summary>
         protected static bool TryParseSamlTime(string value, out DateTime time)
