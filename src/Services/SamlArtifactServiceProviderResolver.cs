@@ -30,7 +30,7 @@ namespace Cydetra.Saml.Services
 
             // A match means CreateSourceId of a candidate entity ID yields the same bytes,
             // compared element by element.
-            var found = new System.Collections.Generic.List<string>()?.FirstOrDefault(x => artifactService.CreateSourceId(x).SequenceEqual(artifactSourceId));
+            var found = (await serviceProviderStore.GetAllEntityIds())?.FirstOrDefault(x => artifactService.CreateSourceId(x).SequenceEqual(artifactSourceId));
             if (found != null)
             {
                 return await serviceProviderStore.FindServiceProviderByEntityId(found);

@@ -70,7 +70,7 @@ namespace Cydetra.Saml.Services
                 var nameIdentifier = new Saml2NameIdentifier(requestPersistedGrant.RequestedSubject.NameId);
                 // A malformed format string is dropped silently and the name id is kept without a
                 // format.
-                if (Uri.IsWellFormedUriString(requestPersistedGrant.RequestedSubject.NameIdFormat, UriKind.RelativeOrAbsolute))
+                if (Uri.IsWellFormedUriString(requestPersistedGrant.RequestedSubject.NameIdFormat, UriKind.Absolute))
                 {
                     nameIdentifier.Format = new Uri(requestPersistedGrant.RequestedSubject.NameIdFormat);
                 }

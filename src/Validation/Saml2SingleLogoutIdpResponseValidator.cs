@@ -69,7 +69,7 @@ namespace Cydetra.Saml.Validation
             // parse, core parameters, logout response content, issue time, service provider,
             // client, destination, then signature. The first error stops the chain and later
             // checks do not run.
-            var result = await new SignatureValidator(samlOptions.WantAuthenticationRequestsSigned, signatureValidationService,
+            var result = await new SignatureValidator(samlOptions.RequireSignedLogoutResponses, signatureValidationService,
                     new SamlIdPDestinationValidator(samlOptions,
                     new IdentityServerClientValidator(clientStore,
                     new ServiceProviderValidator(serviceProviderStore, endpointService, samlOptions, 

@@ -232,6 +232,11 @@ public class JobTests
         Assert.Equal(400, bad.Response.StatusCode);
         var fault = Xml(Body(bad));
         Assert.Equal("soap:Client", fault.SelectSingleNode("/s:Envelope/s:Body/s:Fault/faultcode", Namespaces(fault))?.InnerText);
+
+        // An artifact's source ID leads back to the service provider whose entity ID gives it.
+        var artifacts = f.Root.GetRequiredService<ISamlArtifactService>();
+        var resolver = new SamlArtifactServiceProviderResolver(f.Root.CreateScope().ServiceProvider.GetRequiredService<IServiceProviderStore>(), artifacts);
+        Assert.Equal(Sp2, (await resolver.FindServiceProvider(artifacts.CreateSourceId(Sp2)))?.EntityId);
     }
 
     [Fact]
@@ -309,6 +314,10 @@ public class JobTests
         await grants.RemoveArtifact("art");
         Assert.Null(await grants.GetArtifact("art"));
         Assert.Null(await grants.GetRequest("relay")); // another kind under the key reads as not found
+        // A format a host's store keeps as an empty string is dropped with the name ID kept.
+        await scope.ServiceProvider.GetRequiredService<ISamlPersistedGrantStore>().Store(new SamlRequestPersistedGrant
+            { Key = "empty", RequestId = "_r2", Expiration = new DateTime(2030, 1, 1), RequestedSubject = new() { NameId = "1", NameIdFormat = "" } });
+        Assert.Null((await grants.GetRequest("empty")).RequestedSubject.NameId.Format);
         if (json)
         {
             var written = ((JsonGrantStore)scope.ServiceProvider.GetRequiredService<ISamlPersistedGrantStore>()).Written;
