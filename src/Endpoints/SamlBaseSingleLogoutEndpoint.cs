@@ -142,7 +142,7 @@ internal abstract class SamlBaseSingleLogoutEndpoint : ISamlEndpointHandler
 
         logger.LogWarning("Unsupported SAML logout message type.");
         // Unknown message types still answer 200 rather than an error status.
-        return new SamlStatusCodeResult(200);
+        return new SamlStatusCodeResult(HttpStatusCode.OK);
     }
 
     private async Task<ISamlEndpointResult> ProcessSignoutCompletion(HttpContext context)
@@ -339,7 +339,7 @@ internal abstract class SamlBaseSingleLogoutEndpoint : ISamlEndpointHandler
                     {
                         // Nothing to do, nowhere to send the user
                         logger.LogWarning("Iterative SLO complete without completion URL. No work to be done. Returning 200.");
-                        return new SamlStatusCodeResult(200);
+                        return new SamlStatusCodeResult(HttpStatusCode.OK);
                     }
                     else
                     {
@@ -360,7 +360,7 @@ internal abstract class SamlBaseSingleLogoutEndpoint : ISamlEndpointHandler
             }
         }
 
-        return new SamlStatusCodeResult(200);
+        return new SamlStatusCodeResult(HttpStatusCode.OK);
     }
 
     internal virtual async Task<ISamlEndpointResult> HandleArtifactResponse(

@@ -114,9 +114,7 @@ namespace Cydetra.Saml.Generators
 
             // The custom generator runs last and its returned object replaces the response, so
             // anything it changes wins over the defaults set above.
-            samlResponse = await customResponseGenerator.CreateResponse(samlResponse, request);
-
-            return samlResponse;
+            return await customResponseGenerator.CreateResponse(samlResponse, request);
         }
 
         /// <summary>

@@ -238,7 +238,7 @@ namespace Cydetra.Saml.Generators
             // always the user logout reason.
             var issueInstant = dateTimeService.GetCurrentUtcDateTime();
 
-            var request = new SamlRequest
+            return new SamlRequest
             {
                 Type = "LogoutRequest",
                 Destination = sloRequestData.Destination,
@@ -248,8 +248,6 @@ namespace Cydetra.Saml.Generators
                 NotOnOrAfter = issueInstant.UtcDateTime.AddMinutes(2).ToSamlDateTimeString(),
                 Reason = "urn:oasis:names:tc:SAML:2.0:logout:user"
             };
-
-            return request;
         }
     }
 }

@@ -162,7 +162,7 @@ namespace Cydetra.Saml.Services
                 return this.HandleError($"Cannot generate SLO request for service provider '{serviceProvider.EntityId}'. Unable to find SLO endpoint with a supported binding type. SLO RelayState: '{relayState}'");
             }
 
-            Generators.GeneratedMessage generatedRequest;
+            GeneratedMessage generatedRequest;
 
             // Binding strings are compared exactly, with case mattering. Any other value falls
             // through to the error branch below.

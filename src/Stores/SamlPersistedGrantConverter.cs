@@ -40,7 +40,7 @@ namespace Cydetra.Saml.Stores
                 throw new JsonException("Missing $type discriminator for SamlPersistedGrant.");
             }
 
-            var discriminator = (string)typeProp.GetString();
+            var discriminator = typeProp.GetString();
 
             if (discriminator == null || !Map.TryGetValue(discriminator, out var concrete))
             {

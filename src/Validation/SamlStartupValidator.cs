@@ -18,7 +18,7 @@ namespace Cydetra.Saml.Validation
 				throw new ArgumentNullException( nameof( services ) );
 
 			// Without a logger factory nothing can be reported, so this fails immediately.
-			var loggerFactory = services.GetService( typeof( ILoggerFactory ) ) as ILoggerFactory;
+			var loggerFactory = services.GetService<ILoggerFactory>();
 			if( loggerFactory == null )
 				throw new ArgumentNullException( nameof( loggerFactory ) );
 
@@ -43,7 +43,7 @@ namespace Cydetra.Saml.Validation
 				this.ValidateArtifactStore( scopedServices, logger );
 
 				// Check for logout request NameID validation breaking change
-				var options = services.GetService<SamlIdpOptions>() as SamlIdpOptions;
+				var options = services.GetService<SamlIdpOptions>();
 				if( options != null && options.RequireValidSamlLogoutRequests == false )
 				{
 					logger.LogWarning( "Upcoming protocol breaking change: Logout requests - The `RequireValidSamlLogoutRequests` setting will be removed in the next major version and invalid SAML logout requests will always result in an error" );

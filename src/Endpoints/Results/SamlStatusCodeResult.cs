@@ -12,13 +12,8 @@ internal class SamlStatusCodeResult : ISamlEndpointResult
     private readonly int statusCode;
 
     public SamlStatusCodeResult(HttpStatusCode statusCode)
-        : this((int)statusCode)
     {
-    }
-
-    public SamlStatusCodeResult(int statusCode)
-    {
-        this.statusCode = statusCode;
+        this.statusCode = (int)statusCode;
     }
 
     public Task Execute(HttpContext context)
