@@ -3,7 +3,7 @@ using System;
 namespace Cydetra.Saml.Models
 {
     /// <summary>
-    /// Represents a saml artifiact
+    /// Represents a saml artifact
     /// </summary>
     public class SamlArtifactPersistedGrant : SamlPersistedGrant
     {

@@ -13,7 +13,7 @@ namespace Cydetra.Saml.Models
         public string SubjectId { get; set; }
 
         /// <summary>
-        /// Ths service providers to request logout from.
+        /// The service providers to request logout from.
         /// </summary>
         public IList<string> ServiceProviderIds { get; set; }
 

@@ -14,7 +14,7 @@ namespace Cydetra.Saml.Services;
 /// that implements two methods for returning user claims based upon a given Subject, and mapping claims.
 /// The inheriting class should implement GetIssuedClaims using their own implementation of these existing methods.
 /// This avoids breaking backward compatibility with existing code that is still reliant on IProfileService itself.
-/// Inspired by IProfilerService of IdentityServer
+/// Inspired by IProfileService of IdentityServer
 /// </summary>
 public abstract class SamlBaseClaimsService(ILogger<ISamlClaimsService> logger)
     : ISamlClaimsService

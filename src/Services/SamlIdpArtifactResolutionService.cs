@@ -22,13 +22,13 @@ namespace Cydetra.Saml.Services
         private readonly ILogger<ISamlArtifactResolutionService> logger;
 
         /// <summary>
-        /// Initializes a new intance of the SamlIdpArtifactResolutionService class.
+        /// Initializes a new instance of the SamlIdpArtifactResolutionService class.
         /// </summary>
         /// <param name="artifactService">The <see cref="ISamlArtifactService"/>.</param>
         /// <param name="endpointService">Service for getting saml endpoints.</param>
         /// <param name="soapRequestService">Service for sending soap request and receiving response.</param>
         /// <param name="artifactIssuerResolver">The artifact issuer resolver.</param>
-        /// <param name="artifactResolveRequestGenerator">Creates artifant resolution requests.</param>
+        /// <param name="artifactResolveRequestGenerator">Creates artifact resolution requests.</param>
         /// <param name="artifactResponseValidator">Validates artifact resolution responses.</param>
         /// <param name="clientFactory">The http client factory.</param>
         /// <param name="logger">The logger.</param>

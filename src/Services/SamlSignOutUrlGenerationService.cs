@@ -24,7 +24,7 @@ namespace Cydetra.Saml.Services
         private readonly ILogger<ISamlSignOutUrlGenerationService> logger;
 
         /// <summary>
-        /// Initializes a new instance of the SamlSingOutUrlGenerationService class.
+        /// Initializes a new instance of the SamlSignOutUrlGenerationService class.
         /// </summary>
         /// <param name="requestGenerator">Service for generating <see cref="SamlRequest"/> messages</param>
         /// <param name="logoutMessageStore">Stores saml logout data</param>
