@@ -64,9 +64,9 @@ internal class SamlArtifactResolutionEndpoint : ISamlEndpointHandler
         string soapXml;
         // Disposing the reader also disposes the request body stream, so the body cannot be read
         // again later in this request.
-        using (StreamReader stream = new StreamReader(context.Request.Body))
+        using (StreamReader reader = new StreamReader(context.Request.Body))
         {
-            soapXml = await stream.ReadToEndAsync();
+            soapXml = await reader.ReadToEndAsync();
         }
 
         // Whitespace-only bodies are rejected here so the validator only ever sees non-empty XML.

@@ -323,10 +323,10 @@ internal abstract class SamlBaseSingleLogoutEndpoint : ISamlEndpointHandler
         if (!options.UseIFramesForSlo)
         {
             // An empty relay state skips the iteration and answers 200 with no further action.
-            string inResponseTo = responseValidationResult.ValidatedMessage.RelayState;
-            if (!string.IsNullOrWhiteSpace(inResponseTo))
+            string relayState = responseValidationResult.ValidatedMessage.RelayState;
+            if (!string.IsNullOrWhiteSpace(relayState))
             {
-                SamlIterativeSloResult iterativeSloResult = await iterativeSloService.GenerateNextSloRequest(inResponseTo);
+                SamlIterativeSloResult iterativeSloResult = await iterativeSloService.GenerateNextSloRequest(relayState);
                 if (iterativeSloResult.IsError)
                 {
                     return CreateErrorResult("Failed to create iterative SLO request: " + iterativeSloResult.ErrorMessage, logError: true);

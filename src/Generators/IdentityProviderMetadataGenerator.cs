@@ -46,17 +46,17 @@ namespace Cydetra.Saml.Generators
 
             var signingKeys = validationKeys?.Select(x => x.Key).ToList();
 
-            var idp = base.GenerateEntityDescriptor(issuerUri, cert, idpOptions?.Metadata);
+            var entityDescriptor = base.GenerateEntityDescriptor(issuerUri, cert, idpOptions?.Metadata);
 
-            idp.RoleDescriptors.Add(GetIdpDescriptor(rootUrl, signingKeys));
+            entityDescriptor.RoleDescriptors.Add(GetIdpDescriptor(rootUrl, signingKeys));
 
-            return idp;
+            return entityDescriptor;
         }
 
         /// <summary>
         /// Lists the NameID formats, bindings and endpoints this provider advertises.
         /// </summary>
-        internal virtual IdentityProviderSingleSignOnDescriptor GetIdpDescriptor(string rootUrl, IEnumerable<SecurityKey> validationCerts)
+        internal virtual IdentityProviderSingleSignOnDescriptor GetIdpDescriptor(string rootUrl, IEnumerable<SecurityKey> validationKeys)
         {
             var idp = new IdentityProviderSingleSignOnDescriptor();
 
@@ -66,7 +66,7 @@ namespace Cydetra.Saml.Generators
                 idp.WantAuthenticationRequestsSigned = true;
             }
 
-            foreach (var key in GetSigningKeyDescriptors(validationCerts))
+            foreach (var key in GetSigningKeyDescriptors(validationKeys))
             {
                 idp.Keys.Add(key);
             }

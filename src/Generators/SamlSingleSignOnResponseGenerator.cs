@@ -170,7 +170,7 @@ namespace Cydetra.Saml.Generators
             // userNameId may be null, in which case a null value is passed on to the name id
             // generator.
             var userNameId = await nameIdService.GetCurrentUser(request.Subject, "sub");
-            var subjectClaims = await nameIdGenerator.GenerateNameId(
+            var subject = await nameIdGenerator.GenerateNameId(
                 userNameId?.Value,
                 claims,
                 defaultNameIdFormat,
@@ -191,9 +191,9 @@ namespace Cydetra.Saml.Generators
                 }
             };
 
-            subjectClaims.SubjectConfirmations.Add(subjectConfirmation);
+            subject.SubjectConfirmations.Add(subjectConfirmation);
 
-            return subjectClaims;
+            return subject;
         }
 
         internal virtual Saml2AttributeStatement GenerateAttributeStatement(

@@ -113,7 +113,7 @@ namespace Cydetra.Saml.Generators
             var relayState = CreateRelayState(sloRequestData.RelayState);
             var signatureAlgorithm = SignedXml.XmlDsigRSASHA256Url;
 
-            var formHtmlPost = await bindingService.CreatePostBindingHtml(new PostBindingRequest
+            var formPostHtml = await bindingService.CreatePostBindingHtml(new PostBindingRequest
             {
                 Message = requestXml,
                 MessageParameter = "SAMLRequest",
@@ -128,7 +128,7 @@ namespace Cydetra.Saml.Generators
             {
                 Message = request,
                 RelayState = relayState,
-                FormPostHtml = formHtmlPost,
+                FormPostHtml = formPostHtml,
                 CspOptions = this.cspOptions
             };
         }
@@ -170,12 +170,12 @@ namespace Cydetra.Saml.Generators
             else if (samlOptions.ArtifactDeliveryBindingType == "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-POST")
             {
                 // Destination may be null here, unlike the post binding request path.
-                var formHtmlPost = await bindingService.CreatePostBindingHtml(new SamlArtifactPostBindingRequest(artifact, sloRequestData.Destination?.OriginalString, relayState));
+                var formPostHtml = await bindingService.CreatePostBindingHtml(new SamlArtifactPostBindingRequest(artifact, sloRequestData.Destination?.OriginalString, relayState));
 
                 return new GeneratedPostMessage
                 {
                     RelayState = relayState,
-                    FormPostHtml = formHtmlPost,
+                    FormPostHtml = formPostHtml,
                     CspOptions = cspOptions,
                     Message = request
                 };

@@ -41,9 +41,9 @@ namespace Cydetra.Saml.Hosting
             // overlapping paths depend on dictionary order.
             foreach (var path in pathToNameMap.Keys)
             {
-                var requestPath = path.EnsureLeadingSlash();
+                var endpointPath = path.EnsureLeadingSlash();
                 // Segment matching means "/saml/sso" matches "/saml/sso/x" but not "/saml/ssox".
-                if (context.Request.Path.StartsWithSegments(requestPath))
+                if (context.Request.Path.StartsWithSegments(endpointPath))
                 {
                     var name = pathToNameMap[path];
                     logger.LogDebug("Request path {path} matched to endpoint type {endpoint}", context.Request.Path, name);

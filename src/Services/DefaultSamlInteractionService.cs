@@ -124,10 +124,10 @@ public class DefaultSamlInteractionService(
             return null!;
         }
         // Are any notifiable? These will be SAML SP clients
-        var serviceProviders = request.ServiceProviderIds.ToList();
+        var serviceProviderIds = request.ServiceProviderIds.ToList();
         // Stops at the first service provider found, since a single callback URL serves every
         // provider on the list.
-        foreach (var serviceProviderId in serviceProviders)
+        foreach (var serviceProviderId in serviceProviderIds)
         {
             if (await serviceProviderStore.FindServiceProviderByEntityId(serviceProviderId) != null)
             {
@@ -211,7 +211,7 @@ public class DefaultSamlInteractionService(
             throw new AssertionConsumerServiceNotFoundException($"Initiate Idp SSO for failed. No matching ACS endpoint found for ServiceProvider {serviceProvider.EntityId}");
         }
         LicensingService.VerifyLicenseKey(options.Licensee, options.LicenseKey);
-        var currentRequestIssuer = pathConfiguration.IssuerUri;
+        var issuerUri = pathConfiguration.IssuerUri;
         var request = new ValidatedSamlMessage
         {
             EntityId = serviceProvider.EntityId,
@@ -237,17 +237,17 @@ public class DefaultSamlInteractionService(
         {
             case "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-POST":
             {
-                response = await responseGenerator.CreatePostBindingResponse(request, currentRequestIssuer);
+                response = await responseGenerator.CreatePostBindingResponse(request, issuerUri);
                 break;
             }
             case "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect":
             {
-                response = await responseGenerator.CreateRedirectBindingResponse(request, currentRequestIssuer);
+                response = await responseGenerator.CreateRedirectBindingResponse(request, issuerUri);
                 break;
             }
             case "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Artifact":
             {
-                response = await responseGenerator.CreateArtifactBindingResponse(request, currentRequestIssuer);
+                response = await responseGenerator.CreateArtifactBindingResponse(request, issuerUri);
                 break;
             }
             default:

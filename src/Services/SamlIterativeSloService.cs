@@ -156,8 +156,8 @@ namespace Cydetra.Saml.Services
                 return this.HandleError($"Cannot generate SLO request as service provider could not be found: '{firstServiceProviderId}'. SLO RelayState: '{relayState}'");
             }
 
-            var service = this.endpointService.GetSloEndpoint(serviceProvider.SingleLogoutServices);
-            if (service == null)
+            var sloEndpoint = this.endpointService.GetSloEndpoint(serviceProvider.SingleLogoutServices);
+            if (sloEndpoint == null)
             {
                 return this.HandleError($"Cannot generate SLO request for service provider '{serviceProvider.EntityId}'. Unable to find SLO endpoint with a supported binding type. SLO RelayState: '{relayState}'");
             }
@@ -166,32 +166,32 @@ namespace Cydetra.Saml.Services
 
             // Binding strings are compared exactly, with case mattering. Any other value falls
             // through to the error branch below.
-            if (service.Binding == "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect")
+            if (sloEndpoint.Binding == "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect")
             {
                 generatedRequest = await this.requestGenerator.CreateRedirectBindingRequest(new SamlSloRequestData
                 {
                     Issuer = new EntityId(this.pathConfiguration.IssuerUri),
-                    Destination = new Uri(service.Location),
+                    Destination = new Uri(sloEndpoint.Location),
                     Subject = sloData.SubjectId,
                     RelayState = relayState
                 });
             }
-            else if (service.Binding == "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-POST")
+            else if (sloEndpoint.Binding == "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-POST")
             {
                 generatedRequest = await this.requestGenerator.CreatePostBindingRequest(new SamlSloRequestData
                 {
                     Issuer = new EntityId(this.pathConfiguration.IssuerUri),
-                    Destination = new Uri(service.Location),
+                    Destination = new Uri(sloEndpoint.Location),
                     Subject = sloData.SubjectId,
                     RelayState = relayState
                 });
             }
-            else if (service.Binding == "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Artifact")
+            else if (sloEndpoint.Binding == "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Artifact")
             {
                 generatedRequest = await this.requestGenerator.CreateArtifactBindingRequest(new SamlSloRequestData
                 {
                     Issuer = new EntityId(this.pathConfiguration.IssuerUri),
-                    Destination = new Uri(service.Location),
+                    Destination = new Uri(sloEndpoint.Location),
                     Subject = sloData.SubjectId,
                     RelayState = relayState,
                     IssuerArsEndpointIndex = 0,

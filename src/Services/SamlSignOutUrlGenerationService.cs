@@ -63,8 +63,8 @@ namespace Cydetra.Saml.Services
 
             // The provider that started the logout is left out, since only the other partners are
             // sent requests here.
-            var idpInitatedSloList = message.ServiceProviderIds.Where(x => x != message.RequestingServiceProviderId).ToList();
-            foreach (var serviceProviderId in idpInitatedSloList)
+            var idpInitiatedSloList = message.ServiceProviderIds.Where(x => x != message.RequestingServiceProviderId).ToList();
+            foreach (var serviceProviderId in idpInitiatedSloList)
             {
                 var serviceProvider = await serviceProviderStore.FindServiceProviderByEntityId(serviceProviderId);
 
@@ -80,7 +80,7 @@ namespace Cydetra.Saml.Services
                     }
                     else if (endpoint.Binding == "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect")
                     {
-                        var message2 = await requestGenerator.CreateRedirectBindingRequest(new SamlSloRequestData
+                        var redirectRequest = await requestGenerator.CreateRedirectBindingRequest(new SamlSloRequestData
                         {
                             Issuer = new EntityId(pathConfiguration.IssuerUri),
                             Destination = new Uri(endpoint.Location),
@@ -89,11 +89,11 @@ namespace Cydetra.Saml.Services
                         // The query is appended with "?" after stripping a trailing slash, so the
                         // location must not already carry a query string. The origin is passed
                         // alongside the URL.
-                        urls.Add(new SingleSignOutRequest("urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect", endpoint.Location.RemoveTrailingSlash() + "?" + message2.QueryString, endpoint.Location.GetOrigin()));
+                        urls.Add(new SingleSignOutRequest("urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect", endpoint.Location.RemoveTrailingSlash() + "?" + redirectRequest.QueryString, endpoint.Location.GetOrigin()));
                     }
                     else if (endpoint.Binding == "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-POST")
                     {
-                        var message2 = await requestGenerator.CreatePostBindingRequest(new SamlSloRequestData
+                        var postRequest = await requestGenerator.CreatePostBindingRequest(new SamlSloRequestData
                         {
                             Issuer = new EntityId(pathConfiguration.IssuerUri),
                             Destination = new Uri(endpoint.Location),
@@ -101,7 +101,7 @@ namespace Cydetra.Saml.Services
                         });
 
                         var document = new HtmlDocument();
-                        document.LoadHtml(message2.FormPostHtml);
+                        document.LoadHtml(postRequest.FormPostHtml);
                         // SelectNodes returns null, not an empty set, when nothing matches, so the
                         // FirstOrDefault call expects the generated HTML to contain a form.
                         var node = document.DocumentNode.SelectNodes("//body//form").FirstOrDefault();

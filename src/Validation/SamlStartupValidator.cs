@@ -63,9 +63,9 @@ namespace Cydetra.Saml.Validation
 
 			// Compares full type names, so a subclass of the in-memory store does not produce the
 			// notice.
-			var inMemoryStoreType = typeof( SamlInMemoryArtifactStore ).FullName;
+			var inMemoryStoreTypeName = typeof( SamlInMemoryArtifactStore ).FullName;
 
-			if( artifactStore.GetType().FullName == inMemoryStoreType )
+			if( artifactStore.GetType().FullName == inMemoryStoreTypeName )
 			{
 				logger.LogInformation( "You are using the in-memory version of the SAML artifact store. This will store sensitive SAML messages in memory only. If you are using Artifact binding in production, you will want to switch to a different store implementation." );
 			}
@@ -80,8 +80,8 @@ namespace Cydetra.Saml.Validation
 			var store = services.GetService<ISamlPersistedGrantStore>()
 			            ?? throw new InvalidOperationException( "ISamlPersistedGrantStore is not registered" );
 
-			var inMemoryStoreType = typeof( SamlInMemoryPersistedGrantStore ).FullName;
-			if( store.GetType().FullName == inMemoryStoreType )
+			var inMemoryStoreTypeName = typeof( SamlInMemoryPersistedGrantStore ).FullName;
+			if( store.GetType().FullName == inMemoryStoreTypeName )
 			{
 				logger.LogInformation( "You are using the in-memory version of the SAML persisted grant store." +
 				                       "This will store SAML messages in memory only. We recommend switching to a different store implementation in production." );

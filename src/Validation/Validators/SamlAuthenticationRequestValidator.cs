@@ -24,7 +24,7 @@ namespace Cydetra.Saml.Validation.Validators
                 return previousResult;
             }
 
-            var validationResult = previousResult.ValidatedMessage;
+            var validatedMessage = previousResult.ValidatedMessage;
 
             SamlRequest samlRequest;
             try
@@ -32,30 +32,30 @@ namespace Cydetra.Saml.Validation.Validators
                 // For the artifact binding the decoded message is a wrapper. The inner request XML
                 // replaces the raw message, so later steps see the request itself and not the
                 // envelope.
-                if (validationResult.BindingType == "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Artifact")
+                if (validatedMessage.BindingType == "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Artifact")
                 {
-                    var artifactSamlRequest = new SamlArtifactRequestWrapper(validationResult.DecodedRawSamlMessage);
-                    validationResult.DecodedRawSamlMessage = artifactSamlRequest.SamlRequestXml;
+                    var artifactSamlRequest = new SamlArtifactRequestWrapper(validatedMessage.DecodedRawSamlMessage);
+                    validatedMessage.DecodedRawSamlMessage = artifactSamlRequest.SamlRequestXml;
                     samlRequest = artifactSamlRequest;
                 }
                 else
                 {
-                    samlRequest = new SamlRequest(validationResult.DecodedRawSamlMessage);
+                    samlRequest = new SamlRequest(validatedMessage.DecodedRawSamlMessage);
                 }
             }
             catch (Exception ex)
             {
-                return Invalid(validationResult, "Invalid SAML Request", ex.Message);
+                return Invalid(validatedMessage, "Invalid SAML Request", ex.Message);
             }
 
             if (samlRequest.Type != "AuthnRequest")
             {
-                return Invalid(validationResult, "Invalid SAML Request", "Invalid request type");
+                return Invalid(validatedMessage, "Invalid SAML Request", "Invalid request type");
             }
 
             if (string.IsNullOrWhiteSpace(samlRequest.Id?.Value))
             {
-                return Invalid(validationResult, "Invalid SAML Request", "SAMLRequest is missing ID");
+                return Invalid(validatedMessage, "Invalid SAML Request", "SAMLRequest is missing ID");
             }
 
             // Redirect and SOAP are rejected as the binding the response should use. A null
@@ -64,21 +64,21 @@ namespace Cydetra.Saml.Validation.Validators
                 && (samlRequest.ProtocolBinding == "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect"
                     || samlRequest.ProtocolBinding == "urn:oasis:names:tc:SAML:2.0:bindings:SOAP"))
             {
-                return Invalid(validationResult, "Invalid SAML Request", "Unsupported protocol binding requested");
+                return Invalid(validatedMessage, "Invalid SAML Request", "Unsupported protocol binding requested");
             }
 
             if (string.IsNullOrWhiteSpace(samlRequest.Issuer?.Id))
             {
-                return Invalid(validationResult, "Invalid SAML Request", "SAMLRequest is missing issuer");
+                return Invalid(validatedMessage, "Invalid SAML Request", "SAMLRequest is missing issuer");
             }
 
             // Keeps the subject the partner asked for, so name ID selection can honour its
             // requested format.
-            validationResult.RequestedSubject = samlRequest.Subject;
+            validatedMessage.RequestedSubject = samlRequest.Subject;
 
-            validationResult.Message = samlRequest;
+            validatedMessage.Message = samlRequest;
 
-            return new SamlValidationResult(validationResult);
+            return new SamlValidationResult(validatedMessage);
         }
     }
 }

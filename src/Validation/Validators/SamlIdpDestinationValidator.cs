@@ -30,28 +30,28 @@ namespace Cydetra.Saml.Validation.Validators
                 return previousResult;
             }
 
-            var validationResult = previousResult.ValidatedMessage;
+            var validatedMessage = previousResult.ValidatedMessage;
 
             // Thrown rather than returned as invalid, because reaching here without a partner
             // means the chain was built in the wrong order.
-            if (validationResult.ServiceProvider == null)
+            if (validatedMessage.ServiceProvider == null)
             {
                 throw new ValidatorException("Invalid Service Provider");
             }
 
             string messageName;
             string invalidMessageType;
-            if (validationResult.Message is SamlRequest)
+            if (validatedMessage.Message is SamlRequest)
             {
                 messageName = "SAMLRequest";
                 invalidMessageType = "Invalid SAML Request";
             }
-            else if (validationResult.Message is SamlResponse)
+            else if (validatedMessage.Message is SamlResponse)
             {
                 messageName = "SAMLResponse";
                 invalidMessageType = "Invalid SAML Response";
             }
-            else if (validationResult.Message is SamlArtifactResolutionRequest)
+            else if (validatedMessage.Message is SamlArtifactResolutionRequest)
             {
                 messageName = "ArtifactResolve";
                 invalidMessageType = "Invalid SAML ArtifactResolve Request";
@@ -63,19 +63,19 @@ namespace Cydetra.Saml.Validation.Validators
 
             // A Destination that is present is always checked, even when the partner does not
             // require one.
-            if (validationResult.ServiceProvider.RequireSamlMessageDestination ||
-                validationResult.Message.Destination != null)
+            if (validatedMessage.ServiceProvider.RequireSamlMessageDestination ||
+                validatedMessage.Message.Destination != null)
             {
-                if (validationResult.Message.Destination == null)
+                if (validatedMessage.Message.Destination == null)
                 {
-                    return Invalid(validationResult, invalidMessageType, $"Missing {messageName} Destination");
+                    return Invalid(validatedMessage, invalidMessageType, $"Missing {messageName} Destination");
                 }
 
-                var expectedDestination = $"{validationResult.RootUrl.EnsureTrailingSlash()}{options.SamlEndpoint.EnsureTrailingSlash()}";
+                var expectedDestination = $"{validatedMessage.RootUrl.EnsureTrailingSlash()}{options.SamlEndpoint.EnsureTrailingSlash()}";
 
                 // Other message types get no suffix, so they are compared against the bare
                 // endpoint path.
-                switch (validationResult.Message.Type)
+                switch (validatedMessage.Message.Type)
                 {
                     case "AuthnRequest":
                         expectedDestination += "sso";
@@ -91,13 +91,13 @@ namespace Cydetra.Saml.Validation.Validators
 
                 // The comparison is exact and ordinal on the original string, so differences in
                 // case or a trailing slash fail.
-                if (validationResult.Message.Destination.OriginalString != expectedDestination)
+                if (validatedMessage.Message.Destination.OriginalString != expectedDestination)
                 {
-                    return Invalid(validationResult, invalidMessageType, $"Invalid {messageName} Destination", $"Received message destination: '{validationResult.Message.Destination.OriginalString}'. Expected: '{expectedDestination}'");
+                    return Invalid(validatedMessage, invalidMessageType, $"Invalid {messageName} Destination", $"Received message destination: '{validatedMessage.Message.Destination.OriginalString}'. Expected: '{expectedDestination}'");
                 }
             }
 
-            return new SamlValidationResult(validationResult);
+            return new SamlValidationResult(validatedMessage);
         }
     }
 }
