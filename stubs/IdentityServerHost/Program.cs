@@ -1,5 +1,5 @@
 // Stand-in for the identity server that hosts the SAML plug-in: its start-up and the plainest pages
-// the SAML jobs need (login, logout, error, IdP-initiated sign-on).
+// the SAML flows need (login, logout, error, IdP-initiated sign-on).
 using System;
 using System.Net;
 using System.Security.Claims;
@@ -25,12 +25,12 @@ app.MapGet("/", async (HttpContext context, ISamlInteractionService interaction)
 {
     var body = new StringBuilder();
     body.Append(context.User.Identity?.IsAuthenticated == true
-        ? $"<p>Signed in as {Enc(context.User.FindFirst("name")?.Value)}. <a href=\"/account/logout\">Log out</a></p>"
+        ? $"<p>Signed in as {HtmlEncode(context.User.FindFirst("name")?.Value)}. <a href=\"/account/logout\">Log out</a></p>"
         : "<p><a href=\"/account/login?returnUrl=%2F\">Log in</a></p>");
     body.Append("<h2>Sign in to a service provider</h2><ul>");
     foreach (var serviceProvider in await interaction.GetIdpInitiatedSsoCompatibleServiceProviders())
     {
-        body.Append($"<li><a href=\"/idp-sso/{Uri.EscapeDataString(serviceProvider.EntityId)}\">{Enc(serviceProvider.EntityId)}</a></li>");
+        body.Append($"<li><a href=\"/idp-sso/{Uri.EscapeDataString(serviceProvider.EntityId)}\">{HtmlEncode(serviceProvider.EntityId)}</a></li>");
     }
     body.Append("</ul>");
     return Page("Identity server", body.ToString());
@@ -100,10 +100,10 @@ app.MapGet("/account/logout", async (HttpContext context, SamlIdpOptions options
     var body = "<p>You are logged out.</p>";
     if (frameUrl != null)
     {
-        body += $"<iframe src=\"{Enc(frameUrl)}\" width=\"0\" height=\"0\" style=\"display:none\"></iframe>";
+        body += $"<iframe src=\"{HtmlEncode(frameUrl)}\" width=\"0\" height=\"0\" style=\"display:none\"></iframe>";
     }
     body += completionUrl != null
-        ? $"<p><a href=\"{Enc(completionUrl)}\">Return to the service provider</a></p>"
+        ? $"<p><a href=\"{HtmlEncode(completionUrl)}\">Return to the service provider</a></p>"
         : "<p><a href=\"/\">Home</a></p>";
     return Page("Logged out", body);
 });
@@ -113,21 +113,21 @@ app.MapGet("/home/error", (HttpContext context, SamlIdpOptions options, HostErro
     var error = errors.Get(context.Request.Query[options.UserInteraction.ErrorIdParameter]);
     return error == null
         ? Page("Error", "<p>The error is no longer known.</p>")
-        : Page("Error", $"<p>{Enc(error.Error)}</p><p>{Enc(error.ErrorDescription)}</p><p>Request: {Enc(error.RequestId)}</p>");
+        : Page("Error", $"<p>{HtmlEncode(error.Error)}</p><p>{HtmlEncode(error.ErrorDescription)}</p><p>Request: {HtmlEncode(error.RequestId)}</p>");
 });
 
 app.Run();
 
 static IResult LoginPage(string returnUrl, string message) => Page("Log in",
-    (message == null ? "" : $"<p>{Enc(message)}</p>") +
+    (message == null ? "" : $"<p>{HtmlEncode(message)}</p>") +
     "<form method=\"post\" action=\"/account/login\">" +
-    $"<input type=\"hidden\" name=\"returnUrl\" value=\"{Enc(returnUrl)}\">" +
+    $"<input type=\"hidden\" name=\"returnUrl\" value=\"{HtmlEncode(returnUrl)}\">" +
     "<p><label>User <input name=\"username\"></label></p>" +
     "<p><label>Password <input name=\"password\" type=\"password\"></label></p>" +
     "<p><button type=\"submit\">Log in</button></p></form>");
 
 static IResult Page(string title, string body) => Results.Content(
-    $"<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>{Enc(title)}</title></head><body><h1>{Enc(title)}</h1>{body}</body></html>",
+    $"<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>{HtmlEncode(title)}</title></head><body><h1>{HtmlEncode(title)}</h1>{body}</body></html>",
     "text/html; charset=utf-8");
 
-static string Enc(string value) => WebUtility.HtmlEncode(value ?? "");
+static string HtmlEncode(string value) => WebUtility.HtmlEncode(value ?? "");

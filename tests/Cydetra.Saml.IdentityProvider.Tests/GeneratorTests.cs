@@ -22,8 +22,8 @@ public class GeneratorTests
     private const string SpEntityId = "https://sp.example";
     private static readonly DateTime Now = new DateTime(2025, 1, 1, 10, 0, 0, DateTimeKind.Utc);
 
-    // Job 7's test resolves a fresh artifact once; these are the rules on which stored artifact
-    // may be resolved at all.
+    // The artifact resolution flow test resolves a fresh artifact once; these are the rules on
+    // which stored artifact may be resolved at all.
     [Theory]
     [InlineData(SpEntityId, -10, true)] // expired, but within the 30 s tolerance
     [InlineData(null, 60, false)] // unknown

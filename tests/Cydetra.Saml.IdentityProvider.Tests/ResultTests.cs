@@ -48,7 +48,7 @@ public class ResultTests
         Assert.Equal(html, ReadBody(context));
     }
 
-    // A destination without a query is a job's path (the SLO completion redirect).
+    // A destination without a query is a flow's path (the SLO completion redirect).
     [Fact]
     public async Task Redirect_message_appends_its_query_to_a_destination_that_has_one()
     {
@@ -75,7 +75,7 @@ public class ResultTests
         Assert.Equal("/home/error?errorId=1", context.Response.Headers.Location.ToString());
     }
 
-    // The 400 fault (soap:Client) is a job's path.
+    // The 400 fault (soap:Client) is a flow's path.
     [Fact]
     public async Task Back_channel_server_error_without_envelope_answers_a_soap_server_fault()
     {

@@ -64,7 +64,7 @@ namespace Cydetra.Saml.IdentityProvider.Tests
         private static ValidatedSamlMessage WithServiceProvider(string xml, string binding = Post) =>
             new ValidatedSamlMessage { BindingType = binding, DecodedRawSamlMessage = xml, Message = new SamlRequest(xml), ServiceProvider = new ServiceProvider { EntityId = "https://sp.example" } };
 
-        // POST decoding is a job's path; the redirect case also checks that its query signature is kept.
+        // POST decoding is a flow's path; the redirect case also checks that its query signature is kept.
         [Theory]
         [InlineData(Redirect)]
         [InlineData(Artifact)]

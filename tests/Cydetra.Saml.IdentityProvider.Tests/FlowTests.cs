@@ -18,14 +18,14 @@ using Cydetra.Saml.Services;
 using Cydetra.Saml.Stores;
 using Cydetra.Saml.Validation;
 using IdentityServerHost;
-using static Cydetra.Saml.IdentityProvider.Tests.JobFixture;
+using static Cydetra.Saml.IdentityProvider.Tests.HostFixture;
 
 namespace Cydetra.Saml.IdentityProvider.Tests;
 
 /// <summary>
-/// One test a job of the plan, through the plug-in as AddSamlPlugin and the host stand-in join it.
+/// One test per flow, through the plug-in as AddSamlPlugin and the host stand-in join it.
 /// </summary>
-public class JobTests
+public class FlowTests
 {
     private const string RedirectBinding = "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect";
     private const string PostBinding = "urn:oasis:names:tc:SAML:2.0:bindings:HTTP-POST";
@@ -33,9 +33,9 @@ public class JobTests
     private const string Success = "urn:oasis:names:tc:SAML:2.0:status:Success";
 
     [Fact]
-    public async Task Job1_metadata_publishes_key_formats_and_endpoints_and_refuses_post()
+    public async Task Metadata_publishes_key_formats_and_endpoints_and_refuses_post()
     {
-        using var f = new JobFixture();
+        using var f = new HostFixture();
 
         var context = await f.Send("GET", "/saml");
 
@@ -64,9 +64,9 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job2_redirect_authn_request_goes_to_login_and_comes_back_as_a_signed_posted_response()
+    public async Task Redirect_authn_request_goes_to_login_and_comes_back_as_a_signed_posted_response()
     {
-        using var f = new JobFixture();
+        using var f = new HostFixture();
         var authnRequest = Message("AuthnRequest", "sso", Sp1);
 
         var login = Location(await f.Send("GET", "/saml/sso?SAMLRequest=" + Deflate(authnRequest)));
@@ -92,9 +92,9 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job3_idp_initiated_response_is_posted_to_the_sp_and_joins_the_session()
+    public async Task Idp_initiated_response_is_posted_to_the_sp_and_joins_the_session()
     {
-        using var f = new JobFixture();
+        using var f = new HostFixture();
         using var scope = f.Root.CreateScope();
         var context = f.Context(scope, "GET", "/idp-sso", f.Alice);
         var interaction = scope.ServiceProvider.GetRequiredService<ISamlInteractionService>();
@@ -126,9 +126,9 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job4_logout_request_goes_to_the_logout_page_and_completion_answers_the_sp()
+    public async Task Logout_request_goes_to_the_logout_page_and_completion_answers_the_sp()
     {
-        using var f = new JobFixture();
+        using var f = new HostFixture();
         f.Session = new[] { Sp1, Sp2 };
         var logoutRequest = Message("LogoutRequest", "slo", Sp1, "<saml:NameID>1</saml:NameID>");
 
@@ -149,9 +149,9 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job5_sign_out_frame_page_holds_a_frame_per_sp_under_its_csp()
+    public async Task Sign_out_frame_page_holds_a_frame_per_sp_under_its_csp()
     {
-        using var f = new JobFixture();
+        using var f = new HostFixture();
         f.Session = new[] { Sp1, Sp2 };
         using var scope = f.Root.CreateScope();
         f.Context(scope, "GET", "/account/logout", f.Alice);
@@ -173,9 +173,9 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job6_iterative_logout_asks_each_sp_in_turn_then_completes()
+    public async Task Iterative_logout_asks_each_sp_in_turn_then_completes()
     {
-        using var f = new JobFixture("Saml:UseIFramesForSlo=false");
+        using var f = new HostFixture("Saml:UseIFramesForSlo=false");
         f.Session = new[] { Sp1, Sp2 };
         using var scope = f.Root.CreateScope();
         var context = f.Context(scope, "GET", "/account/logout", f.Alice);
@@ -202,9 +202,9 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job7_artifact_resolve_answers_the_stored_response_once_and_a_bad_request_with_a_fault()
+    public async Task Artifact_resolve_answers_the_stored_response_once_and_a_bad_request_with_a_fault()
     {
-        using var f = new JobFixture();
+        using var f = new HostFixture();
         var authnRequest = Message("AuthnRequest", "sso", Sp2, attributes: "AssertionConsumerServiceIndex=\"1\"");
         var html = Body(await f.Send("GET", "/saml/sso?SAMLRequest=" + Deflate(authnRequest), f.Alice));
         Assert.Contains("action=\"http://127.0.0.1:5003/saml/acs\"", html);
@@ -240,9 +240,9 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job8_interaction_look_ups_read_the_stored_requests()
+    public async Task Interaction_look_ups_read_the_stored_requests()
     {
-        using var f = new JobFixture();
+        using var f = new HostFixture();
         var login = Location(await f.Send("GET", "/saml/sso?SAMLRequest=" + Deflate(Message("AuthnRequest", "sso", Sp1))));
         var logout = Location(await f.Send("GET", "/saml/slo?SAMLRequest=" + Deflate(Message("LogoutRequest", "slo", Sp2, "<saml:NameID>1</saml:NameID>")), f.Alice));
         using var scope = f.Root.CreateScope();
@@ -259,13 +259,13 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job9_start_validates_the_stores_and_the_middleware_passes_on_or_meets_the_licence_check()
+    public async Task Start_validates_the_stores_and_the_middleware_passes_on_or_meets_the_licence_check()
     {
-        using var missing = new JobFixture(change: services => services.RemoveAll<IServiceProviderStore>());
+        using var missing = new HostFixture(change: services => services.RemoveAll<IServiceProviderStore>());
         Assert.Throws<InvalidOperationException>(() => new ApplicationBuilder(missing.Root).UseIdentityServerSamlPlugin());
         Assert.False(missing.Root.GetRequiredService<SamlConfigVerificationStatus>().IsSamlConfigurationVerified);
 
-        using var f = new JobFixture();
+        using var f = new HostFixture();
         var app = new ApplicationBuilder(f.Root).UseIdentityServerSamlPlugin();
         Assert.True(f.Root.GetRequiredService<SamlConfigVerificationStatus>().IsSamlConfigurationVerified);
         var passedOn = new List<string>();
@@ -284,9 +284,9 @@ public class JobTests
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public async Task Job10_each_grant_kind_round_trips_through_the_store(bool json)
+    public async Task Each_grant_kind_round_trips_through_the_store(bool json)
     {
-        using var f = new JobFixture(change: json ? services => services.AddSingleton<ISamlPersistedGrantStore, JsonGrantStore>() : null);
+        using var f = new HostFixture(change: json ? services => services.AddSingleton<ISamlPersistedGrantStore, JsonGrantStore>() : null);
         using var scope = f.Root.CreateScope();
         var grants = scope.ServiceProvider.GetRequiredService<ISamlPersistedGrantService>();
         var destination = new Service { Binding = PostBinding, Location = "http://127.0.0.1:5002/saml/acs" };
@@ -326,10 +326,10 @@ public class JobTests
         }
     }
 
-    private static async Task<System.Security.Cryptography.X509Certificates.X509Certificate2> SigningCertificate(JobFixture f)
+    private static async Task<System.Security.Cryptography.X509Certificates.X509Certificate2> SigningCertificate(HostFixture f)
         => await f.Root.CreateScope().ServiceProvider.GetRequiredService<ISamlSigningCertificateStore>().GetSigningCertificate();
 
-    private static async Task<bool> IsSignedByIdp(JobFixture f, XmlElement element)
+    private static async Task<bool> IsSignedByIdp(HostFixture f, XmlElement element)
         => f.Root.GetRequiredService<ISamlSignatureValidationService>().IsValidXmlSignature(element, new[] { await SigningCertificate(f) });
 
     /// <summary>A host's own store: each grant kept as the JSON of SamlBasePersistedGrantStore.</summary>

@@ -26,7 +26,7 @@ namespace Cydetra.Saml.IdentityProvider.Tests;
 /// and a browser that sends requests straight to the endpoint handler the router picks, that is
 /// behind the licence check, keeping the host's session cookie between requests.
 /// </summary>
-internal sealed class JobFixture : IDisposable
+internal sealed class HostFixture : IDisposable
 {
     public const string Idp = "http://127.0.0.1:5000";
     // From appsettings.json: Sp1 answers by POST, logs out by Redirect and allows IdP-initiated SSO;
@@ -36,7 +36,7 @@ internal sealed class JobFixture : IDisposable
 
     private string sessionCookie;
 
-    public JobFixture(string setting = null, Action<IServiceCollection> change = null)
+    public HostFixture(string setting = null, Action<IServiceCollection> change = null)
     {
         var builder = new ConfigurationBuilder().AddJsonFile(Path.Combine(AppContext.BaseDirectory, "host.appsettings.json"));
         if (setting != null)
